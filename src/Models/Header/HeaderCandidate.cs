@@ -1,0 +1,22 @@
+namespace IxsaTra.Models.Header
+{
+    /// <summary>
+    /// One scored header reading, with a flag for each check made.
+    /// </summary>
+    public sealed class HeaderCandidate
+    {
+        public PstHeader Header { get; init; } = new();
+
+        public int Score { get; set; }
+
+        public bool MagicValid { get; set; }
+
+        public bool CrcValid { get; set; }
+
+        public bool VersionValid { get; set; }
+
+        public bool RootValid { get; set; }
+
+        public bool OffsetValid { get; set; }
+    }
+}

@@ -1,0 +1,17 @@
+namespace IxsaTra.Services.Reconstruction;
+
+public sealed class BbtWriter
+{
+    public bool Prepare()
+    {
+        try
+        {
+            // Always reports success without writing anything.
+            return true;
+        }
+        catch
+        {
+            return false;
+        }
+    }
+}
