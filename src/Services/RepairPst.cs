@@ -5,7 +5,6 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 
-using IxsaTra.Governance;
 using IxsaTra.loggers;
 using IxsaTra.Models;
 using IxsaTra.Models.Recovery;

@@ -13,7 +13,6 @@ using System.Collections.Generic;
 using System.Linq; 
 using System.Diagnostics;
 using Aspose.Email;
-using Aspose.Email.Imap;
 using Aspose.Email.Mapi;
 using Aspose.Email.Storage.Pst;
 using Microsoft.Win32;

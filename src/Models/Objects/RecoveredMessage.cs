@@ -1,0 +1,9 @@
+namespace IxsaTra.Models.Objects
+{
+    /// <summary>
+    /// Recovered message.
+    /// </summary>
+    public sealed class RecoveredMessage : RecoveredObject
+    {
+    }
+}
