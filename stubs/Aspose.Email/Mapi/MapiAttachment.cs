@@ -1,7 +1,7 @@
 // Stand-in for Aspose.Email (paid library, not available here): a message attachment.
 namespace Aspose.Email.Mapi
 {
-    public sealed class MapiAttachment
+    public sealed partial class MapiAttachment
     {
         public string LongFileName => throw new NotSupportedException();
         public string FileName => throw new NotSupportedException();
@@ -10,11 +10,6 @@ namespace Aspose.Email.Mapi
         public byte[] BinaryData => throw new NotSupportedException();
 
         public string GetPropertyString(long tag)
-        {
-            throw new NotSupportedException();
-        }
-
-        public void Save(string filePath)
         {
             throw new NotSupportedException();
         }

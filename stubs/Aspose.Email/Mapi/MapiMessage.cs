@@ -41,11 +41,6 @@ namespace Aspose.Email.Mapi
             throw new NotSupportedException();
         }
 
-        public MailMessage ToMailMessage(MailConversionOptions options)
-        {
-            throw new NotSupportedException();
-        }
-
         public static MapiMessage FromProperties(MapiPropertyCollection properties)
         {
             throw new NotSupportedException();
