@@ -1,3 +1,5 @@
+using IxsaTra.Services;
+
 namespace IxsaTra.Models
 {
     /// <summary>
@@ -143,8 +145,8 @@ namespace IxsaTra.Models
 
                     HasRequiredLength = length >= 479,
 
-                    PartialCrcValid = false,
-                    FullCrcValid = false
+                    PartialCrcValid = length >= 479 && ReadUInt32(4) == PstCrc32.Compute(buffer, 8, 471),
+                    FullCrcValid = length >= 528 && ReadUInt32(524) == PstCrc32.Compute(buffer, 8, 516)
                 };
 
                 // The CRC at offset 524 needs bytes 524 to 527, hence the 528-byte minimum.
@@ -153,7 +155,7 @@ namespace IxsaTra.Models
                     header.StoredFullCrc = ReadUInt32(524);
                 }
 
-                // Both CRC flags start false and are not part of this check.
+                // The CRC flags are not part of this check.
                 header.IsStructurallyValid =
                     header.HasRequiredLength &&
                     header.MagicValid &&

@@ -228,7 +228,8 @@ namespace IxsaTra.Services
         /// <summary>
         /// Roots that the last successful RepairNbtAndBbtCorruption call on this instance wrote
         /// into a header. The advanced and physical modes reuse them. These fields make an instance
-        /// hold state per file, so one instance should not serve two files at once.
+        /// hold state per file, so one instance should not serve two files at once; TryRecoverAsync
+        /// clears them at the start of each file.
         /// </summary>
         private bool _hasRepairedRoots;
         private ulong _repairedNbtBid;
@@ -573,6 +574,12 @@ namespace IxsaTra.Services
             try
             {
                 cancellationToken.ThrowIfCancellationRequested();
+
+                _hasRepairedRoots = false;
+                _repairedNbtBid = 0;
+                _repairedNbtIb = 0;
+                _repairedBbtBid = 0;
+                _repairedBbtIb = 0;
 
                 if (string.IsNullOrWhiteSpace(sourcePath))
                 {
@@ -3253,9 +3260,9 @@ namespace IxsaTra.Services
 
                     bool recovered = false;
 
-                    // Roots remembered from an earlier deep repair on this instance take
-                    // precedence over a fresh search. The offsets are checked only against this
-                    // file's length, so they must come from a copy of the same source.
+                    // Roots remembered from this file's deep repair take precedence over a fresh
+                    // search. The offsets are checked only against this file's length; the deep
+                    // stage clears them at the start of each file.
                     if (_hasRepairedRoots &&
                         _repairedNbtBid != 0 &&
                         _repairedNbtIb != 0 &&
@@ -7459,11 +7466,12 @@ namespace IxsaTra.Services
                                 continue;
                             }
 
+                            // A block occupies its data and its 16-byte trailer, rounded up to 64 bytes.
                             MarkAmapAllocation(
                                 amapBitmaps,
                                 fileLength,
                                 entry.Ib,
-                                entry.Cb);
+                                ((ulong)entry.Cb + 16UL + 63UL) & ~63UL);
                         }
                     }
 

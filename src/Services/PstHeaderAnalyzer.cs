@@ -432,6 +432,9 @@ namespace IxsaTra.Services
                         8,
                         471);
 
+                header.PartialCrcValid =
+                    storedPartialCrc == calculatedPartialCrc;
+
                 ushort version =
                     ReadUInt16(
                         buffer,
@@ -451,6 +454,9 @@ namespace IxsaTra.Services
                             buffer,
                             8,
                             516);
+
+                    header.FullCrcValid =
+                        storedFullCrc == calculatedFullCrc;
                 }
             }
             catch (Exception)

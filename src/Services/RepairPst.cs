@@ -223,27 +223,41 @@ namespace IxsaTra.Services
                         "DEEP RECOVERY EXCEPTION | " + ex);
                 }
 
-                // This call sits outside any try block. Apart from cancellation, an exception from
-                // it skips the advanced and physical stages and lands in the outer catch.
-                PstRecoveryReport forensicReport =
-                    await _forensicRecovery.RecoverAsync(
-                        sourcePath,
-                        tempFolder,
-                        cancellationToken);
-
-                // A successful forensic result is returned at once, from its own output path. It
-                // is not scored, not copied to the output folder, and no later stage runs. The
-                // finally block still deletes tempFolder.
-                if (forensicReport.Status == PstRecoveryStatus.Success &&
-                    !string.IsNullOrWhiteSpace(
-                        forensicReport.OutputPath))
+                // The forensic candidate is scored and competes like the other stages; it is
+                // copied to the output folder only if it wins.
+                try
                 {
-                    PstHeader forensicHeader =
-                        _headerAnalyzer.Analyze(forensicReport.OutputPath);
+                    PstRecoveryReport forensicReport =
+                        await _forensicRecovery.RecoverAsync(
+                            sourcePath,
+                            tempFolder,
+                            cancellationToken);
 
-                    return PstRepairResult.CreateSuccess(
-                        forensicReport.OutputPath,
-                        forensicHeader);
+                    if (forensicReport.Status == PstRecoveryStatus.Success &&
+                        !string.IsNullOrWhiteSpace(
+                            forensicReport.OutputPath))
+                    {
+                        int forensicScore =
+                            await EvaluateRecoveryCandidateAsync(
+                                forensicReport.OutputPath,
+                                "FORENSIC",
+                                cancellationToken);
+
+                        if (forensicScore > bestCandidateScore)
+                        {
+                            bestCandidatePath = forensicReport.OutputPath;
+                            bestCandidateScore = forensicScore;
+                        }
+                    }
+                }
+                catch (OperationCanceledException)
+                {
+                    throw;
+                }
+                catch (Exception ex)
+                {
+                    CLogger.GetObject().WriteLog(
+                        "FORENSIC RECOVERY EXCEPTION | " + ex);
                 }
 
                 cancellationToken.ThrowIfCancellationRequested();
@@ -1314,7 +1328,7 @@ namespace IxsaTra.Services
 
         /// <summary>
         /// Walks one folder and then, recursively, its subfolders. It returns false only when the
-        /// folder's own name cannot be read, or on an unexpected exception. Unreadable messages and
+        /// folder's own name or its messages cannot be read, or on an unexpected exception. Unreadable messages and
         /// attachments are counted and logged but never make the result false. A child folder that
         /// fails is logged and does not change the parent's result, so in practice the outcome
         /// depends on the top folder passed in.
@@ -1373,9 +1387,8 @@ namespace IxsaTra.Services
                         " | " +
                         ex);
 
-                    // If the messages cannot be enumerated, the method returns true straight away,
-                    // and the subfolders of this folder are not visited.
-                    return true;
+                    folderAccessible = false;
+                    messages = Array.Empty<Aspose.Email.Storage.Pst.MessageInfo>();
                 }
 
                 foreach (Aspose.Email.Storage.Pst.MessageInfo messageInfo in messages)
@@ -2974,13 +2987,13 @@ namespace IxsaTra.Services
         /// Works out where the last AMap page should start from the file length alone. Slots are
         /// placed every 253952 bytes starting at 17408. Example: for a length of 1,000,000 bytes,
         /// pageCount = (1,000,000 - 17408) / 253952 = 3, so the candidate is 17408 + 3 * 253952 =
-        /// 779264. For a file shorter than 17408 bytes it returns 0.
+        /// 779264. For a file of 17408 bytes or fewer it returns 0.
         /// </summary>
         private static ulong CalculateLastAmapOffset(ulong fileLength)
         {
             try
             {
-                if (fileLength < 17408)
+                if (fileLength <= 17408)
                 {
                     return 0;
                 }

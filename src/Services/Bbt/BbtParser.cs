@@ -16,9 +16,9 @@ public sealed class BbtParser
 
             using var stream = new FileStream(pstPath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
 
-            // Uses the same 564-byte start and 512-byte grid as the raw scanner; a trailing
+            // Uses the same 512-byte start and 512-byte grid as the raw scanner; a trailing
             // partial page is ignored.
-            for (long offset = 564; offset + 512 <= stream.Length; offset += 512)
+            for (long offset = 512; offset + 512 <= stream.Length; offset += 512)
             {
                 cancellationToken.ThrowIfCancellationRequested();
 
@@ -38,7 +38,7 @@ public sealed class BbtParser
                     {
                         Offset = (ulong)offset,
                         PageType = buffer[496],
-                        Level = buffer.Length > 497 ? buffer[497] : 0,
+                        Level = buffer[491],
                         IsValid = true
                     });
                 }

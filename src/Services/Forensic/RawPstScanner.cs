@@ -8,7 +8,7 @@ namespace IxsaTra.Services.Forensic;
 
 public sealed class RawPstScanner
 {
-    private const int HeaderSize = 564;
+    private const int FirstPageOffset = 512;
     private const int PageSize = 512;
 
     public List<PhysicalBlock> Scan(string pstPath, CancellationToken cancellationToken)
@@ -25,9 +25,9 @@ public sealed class RawPstScanner
             using var stream = new FileStream(pstPath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
             var length = stream.Length;
 
-            // The page grid starts at 564, the same grid the parsers use, so their offsets line up
+            // The page grid starts at 512, the same grid the parsers use, so their offsets line up
             // with these blocks.
-            for (long offset = HeaderSize; offset + PageSize <= length; offset += PageSize)
+            for (long offset = FirstPageOffset; offset + PageSize <= length; offset += PageSize)
             {
                 cancellationToken.ThrowIfCancellationRequested();
 

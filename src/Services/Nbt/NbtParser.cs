@@ -16,9 +16,9 @@ public sealed class NbtParser
 
             using var stream = new FileStream(pstPath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
 
-            // Pages are read every 512 bytes starting right after the 564-byte header: 564, 1076,
-            // 1588 and so on. A trailing partial page is skipped.
-            for (long offset = 564; offset + 512 <= stream.Length; offset += 512)
+            // Pages are read on the 512-byte page grid, starting at 512: 512, 1024,
+            // 1536 and so on. A trailing partial page is skipped.
+            for (long offset = 512; offset + 512 <= stream.Length; offset += 512)
             {
                 cancellationToken.ThrowIfCancellationRequested();
 
@@ -39,7 +39,7 @@ public sealed class NbtParser
                     {
                         Offset = (ulong)offset,
                         PageType = buffer[496],
-                        Level = buffer.Length > 497 ? buffer[497] : 0,
+                        Level = buffer[491],
                         IsValid = true
                     });
                 }
