@@ -2106,13 +2106,14 @@ namespace IxsaTra
         {
             try
             {
-                _viewModel.CleanupTemporaryPstFiles();
-                CleanupPreviewAttachments();
-
                 if (MessageBox.Show("Are you sure you want to exit from the Application?", CToolDetails.ToolTile, MessageBoxButton.YesNo, MessageBoxImage.Information) == MessageBoxResult.No)
                 {
                     e.Cancel = true;
+                    return;
                 }
+
+                _viewModel.CleanupTemporaryPstFiles();
+                CleanupPreviewAttachments();
             }
             catch (Exception ex)
             {

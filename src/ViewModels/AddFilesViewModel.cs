@@ -905,8 +905,8 @@ namespace IxsaTra.ViewModels
 
         /// <summary>
         /// Turning this on resets the profile choice to ProfileNewOutlook. The setter on
-        /// SelectedProfileOption runs a load only when the value changes, so if that option was
-        /// already selected nothing is loaded here.
+        /// SelectedProfileOption runs a load only when the value changes, so when that option is
+        /// already selected the load is started here instead.
         /// </summary>
         private bool _isConfiguredProfile;
         public bool IsConfiguredProfile
@@ -923,8 +923,15 @@ namespace IxsaTra.ViewModels
 
                     if (value)
                     {
-                        SelectedProfileOption =
-                            ProfileNewOutlook;
+                        if (SelectedProfileOption == ProfileNewOutlook)
+                        {
+                            HandleProfileSelection();
+                        }
+                        else
+                        {
+                            SelectedProfileOption =
+                                ProfileNewOutlook;
+                        }
                     }
                 }
             }

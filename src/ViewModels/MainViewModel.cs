@@ -2547,6 +2547,8 @@ namespace IxsaTra.ViewModels
         {
             try
             {
+                _toolVersion = toolVersion;
+
                 if (toolVersion == LicenseApi.ToolVersion.Licensed)
                 {
                     VersionStatusText = "You are using Professional Version.";
