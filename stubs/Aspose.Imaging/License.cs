@@ -1,11 +1,27 @@
-// Stand-in for Aspose.Imaging (paid library, not available here): the library licence.
+// Stand-in for Aspose.Imaging (paid library, not available here): the library licence. No licence format can be checked here, so none is ever accepted.
 namespace Aspose.Imaging
 {
     public sealed class License
     {
         public void SetLicense(Stream stream)
         {
-            throw new NotSupportedException("Licence loading is not written yet.");
+            string text;
+            try
+            {
+                using var reader = new StreamReader(stream, leaveOpen: true);
+                text = reader.ReadToEnd();
+            }
+            catch (Exception ex) when (ex is ArgumentException or IOException or NotSupportedException or ObjectDisposedException)
+            {
+                throw new InvalidDataException("The Aspose.Imaging licence is empty or unreadable.", ex);
+            }
+
+            if (string.IsNullOrWhiteSpace(text))
+            {
+                throw new InvalidDataException("The Aspose.Imaging licence is empty or unreadable.");
+            }
+
+            throw new InvalidDataException("The Aspose.Imaging licence cannot be verified: no licence is set.");
         }
     }
 }

@@ -5,54 +5,101 @@ namespace Aspose.Email.Storage.Pst
 {
     public sealed class FolderInfo
     {
-        public string DisplayName => throw new NotSupportedException();
-        public string ContainerClass => throw new NotSupportedException();
-        public int ContentCount => throw new NotSupportedException();
-        public int ContentUnreadCount => throw new NotSupportedException();
+        private readonly PstStore store;
+        private readonly uint nid;
 
-        public IList<FolderInfo> GetSubFolders()
+        internal FolderInfo(PstStore store, uint nid)
         {
-            throw new NotSupportedException();
+            this.store = store;
+            this.nid = nid;
+            store.GetFolder(nid);
         }
 
-        public FolderInfo GetSubFolder(string name)
+        private MapiPropertyCollection Properties => store.GetFolder(nid);
+
+        public string DisplayName => Properties.GetString(0x3001) ?? string.Empty;
+        public string ContainerClass => Properties.GetString(0x3613) ?? string.Empty;
+        public int ContentCount => Properties.GetInt32(0x3602) ?? 0;
+        public int ContentUnreadCount => Properties.GetInt32(0x3603) ?? 0;
+
+        /// <summary>The folders listed in this folder's hierarchy table; never null. Folders that do not decode are left out.</summary>
+        public IList<FolderInfo> GetSubFolders()
         {
-            throw new NotSupportedException();
+            var folders = new List<FolderInfo>();
+            foreach (uint child in store.GetSubfolderNids(nid))
+            {
+                try
+                {
+                    folders.Add(new FolderInfo(store, child));
+                }
+                catch (InvalidDataException)
+                {
+                }
+            }
+
+            return folders;
+        }
+
+        public FolderInfo? GetSubFolder(string name)
+        {
+            return GetSubFolders().FirstOrDefault(f => string.Equals(f.DisplayName, name, StringComparison.OrdinalIgnoreCase));
         }
 
         public FolderInfo AddSubFolder(string name)
         {
-            throw new NotSupportedException();
+            return AddSubFolder(name, null);
         }
 
-        public FolderInfo AddSubFolder(string name, string containerClass)
+        public FolderInfo AddSubFolder(string name, string? containerClass)
         {
-            throw new NotSupportedException();
+            return new FolderInfo(store, store.AddFolder(nid, name ?? string.Empty, containerClass));
         }
 
+        /// <summary>One MessageInfo per contents-table row. The table is read here, so a damaged one throws from this call.</summary>
         public IEnumerable<MessageInfo> EnumerateMessages()
         {
-            throw new NotSupportedException();
+            return store.GetContents(nid).Select(row => new MessageInfo(store.EntryId(row.RowId), row.Values)).ToList();
         }
 
+        /// <summary>The folder's messages, read one by one; a message that does not decode is skipped.</summary>
         public IEnumerable<MapiMessage> EnumerateMapiMessages()
         {
-            throw new NotSupportedException();
+            foreach (var info in EnumerateMessages())
+            {
+                MapiMessage message;
+                try
+                {
+                    message = store.ReadMessage(info.Nid);
+                }
+                catch (Exception ex) when (ex is InvalidDataException or ArgumentException)
+                {
+                    continue;
+                }
+
+                yield return message;
+            }
         }
 
         public void AddMessage(MapiMessage message)
         {
-            throw new NotSupportedException();
+            store.AddMessage(nid, message ?? throw new ArgumentNullException(nameof(message)));
         }
 
         public void AddMapiMessageItem(IMapiMessageItem item)
         {
-            throw new NotSupportedException();
+            var message = item switch
+            {
+                MapiMessage m => m,
+                MapiCalendar calendar => calendar.Message,
+                MapiContact contact => contact.Message,
+                _ => throw new ArgumentException("Not an item of this library.", nameof(item))
+            };
+            store.AddMessage(nid, message);
         }
 
         public void ChangeDisplayName(string displayName)
         {
-            throw new NotSupportedException();
+            store.RenameFolder(nid, displayName ?? string.Empty);
         }
     }
 }

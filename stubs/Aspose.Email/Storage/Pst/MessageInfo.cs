@@ -5,13 +5,27 @@ namespace Aspose.Email.Storage.Pst
 {
     public sealed class MessageInfo
     {
-        public string MessageClass => throw new NotSupportedException();
-        public string Subject => throw new NotSupportedException();
-        public string SenderRepresentativeName => throw new NotSupportedException();
-        public string DisplayTo => throw new NotSupportedException();
-        public string DisplayCC => throw new NotSupportedException();
-        public byte[] EntryId => throw new NotSupportedException();
-        public string EntryIdString => throw new NotSupportedException();
-        public MapiPropertyCollection Properties => throw new NotSupportedException();
+        private readonly byte[] entryId;
+
+        internal MessageInfo(byte[] entryId, MapiPropertyCollection row)
+        {
+            this.entryId = entryId;
+            Properties = row;
+        }
+
+        internal uint Nid => PstStore.NidFromEntryId(entryId);
+
+        public string? MessageClass => Properties.GetString(0x001A);
+        public string? Subject => MapiMessage.NormalizeSubject(Properties.GetString(0x0037));
+        public string? SenderRepresentativeName => Properties.GetString(0x0042);
+        public string? DisplayTo => Properties.GetString(0x0E04);
+        public string? DisplayCC => Properties.GetString(0x0E03);
+
+        /// <summary>The message's EntryID: 4 flag bytes, the store's provider UID and the message NID.</summary>
+        public byte[] EntryId => (byte[])entryId.Clone();
+        public string EntryIdString => Convert.ToHexString(entryId);
+
+        /// <summary>The row's values keyed by full property tag.</summary>
+        public MapiPropertyCollection Properties { get; }
     }
 }
