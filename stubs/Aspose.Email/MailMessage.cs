@@ -89,8 +89,7 @@ namespace Aspose.Email
             }
         }
 
-        // The message's own page frame (html, head, body, title, base, meta) is dropped so the page keeps one body,
-        // and its scripts and embedded objects are dropped with their content.
+        // The message's own page frame (html, head, body, title, base, meta) is dropped so the page keeps one body.
         private static void KeepBodyContent(HtmlTagContext context, HtmlWriter writer)
         {
             switch (context.TagId)
@@ -104,10 +103,6 @@ namespace Aspose.Email
                     context.DeleteEndTag = true;
                     break;
                 case HtmlTagId.Title:
-                case HtmlTagId.Script:
-                case HtmlTagId.Object:
-                case HtmlTagId.Embed:
-                case HtmlTagId.IFrame:
                     context.DeleteTag = true;
                     context.DeleteEndTag = true;
                     context.SuppressInnerContent = true;

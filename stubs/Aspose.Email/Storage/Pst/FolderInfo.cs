@@ -50,9 +50,13 @@ namespace Aspose.Email.Storage.Pst
             return AddSubFolder(name, null);
         }
 
+        /// <summary>
+        /// Adds a subfolder; a subfolder of that name that is already there (such as the folders a
+        /// new store starts with) is returned instead, so copies of a store merge into them.
+        /// </summary>
         public FolderInfo AddSubFolder(string name, string? containerClass)
         {
-            return new FolderInfo(store, store.AddFolder(nid, name ?? string.Empty, containerClass));
+            return GetSubFolder(name ?? string.Empty) ?? new FolderInfo(store, store.AddFolder(nid, name ?? string.Empty, containerClass));
         }
 
         /// <summary>One MessageInfo per contents-table row. The table is read here, so a damaged one throws from this call.</summary>
