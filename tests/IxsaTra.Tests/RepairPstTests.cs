@@ -153,6 +153,9 @@ namespace IxsaTra.Tests
             Assert.True(result.IsSuccess, result.ErrorMessage);
             byte[] repaired = File.ReadAllBytes(result.RepairedPstPath);
             Assert.Equal(original.AsSpan(216, 32).ToArray(), repaired.AsSpan(216, 32).ToArray());
+            // The rebuilt AMap marks every page and block, trailers included; only the PMap page,
+            // which deep recovery leaves out, differs from the writer's map.
+            Assert.Equal(original.AsSpan(0x4400 + 2, 494).ToArray(), repaired.AsSpan(0x4400 + 2, 494).ToArray());
             Assert.Equal(new[] { "Subject 1|Body 1|a.txt:attached text", "Subject 2|Body 2|", "Subject 3|Body 3|" }, ReadSubjectsAndBodies(result.RepairedPstPath));
         }
 
@@ -201,6 +204,50 @@ namespace IxsaTra.Tests
             Assert.True(firstResult.IsSuccess, firstResult.ErrorMessage);
             Assert.False(secondResult.IsSuccess);
             Assert.StartsWith("Physical recovery failed:", secondResult.ErrorMessage);
+        }
+
+        [Fact]
+        public async Task RootFolderWhoseMessagesCannotBeReadScoresBelowASoundOne()
+        {
+            string source = WriteSample("contents");
+            byte[] file = File.ReadAllBytes(source);
+            // The root folder's contents table is node 0x12E; one flipped byte fails its block CRC.
+            ulong bid = FindLeafEntry(file, 0x81, 32, 0x12E, 8);
+            long ib = (long)FindLeafEntry(file, 0x80, 24, bid & ~1UL, 8);
+            file[ib] ^= 0xFF;
+            File.WriteAllBytes(source, file);
+
+            PstRepairResult result = await Repair(new RepairPst(), source);
+
+            Assert.True(result.IsSuccess, result.ErrorMessage);
+            string[] accepted = LogLinesMentioning(_tempRoot).Where(l => l.Contains("CANDIDATE ACCEPTED")).ToArray();
+            Assert.NotEmpty(accepted);
+            Assert.All(accepted, l => Assert.Contains("Score=200", l));
+        }
+
+        /// <summary>
+        /// Reads a value from the leaf entry with the given key in the B-tree pages of one type.
+        /// </summary>
+        private static ulong FindLeafEntry(byte[] file, byte pageType, int entrySize, ulong key, int valueOffset)
+        {
+            for (int page = 512; page + 512 <= file.Length; page += 512)
+            {
+                if (file[page + 496] != pageType || file[page + 491] != 0)
+                {
+                    continue;
+                }
+
+                for (int i = 0; i < file[page + 488]; i++)
+                {
+                    int entry = page + i * entrySize;
+                    if (BitConverter.ToUInt64(file, entry) == key)
+                    {
+                        return BitConverter.ToUInt64(file, entry + valueOffset);
+                    }
+                }
+            }
+
+            throw new InvalidDataException("No leaf entry " + key);
         }
 
         private static void DestroyBTrees(string path)
