@@ -70,6 +70,17 @@ namespace IxsaTra.Tests
             return items;
         }
 
+        private static string FolderTree(FolderInfo folder)
+        {
+            return folder.DisplayName + "(" + string.Join(",", folder.GetSubFolders().Select(FolderTree)) + ")";
+        }
+
+        private static string FolderTree(string path)
+        {
+            using PersonalStorage pst = PersonalStorage.FromFile(path);
+            return FolderTree(pst.RootFolder);
+        }
+
         private static void SetHeaderCrcs(byte[] file)
         {
             BitConverter.GetBytes(PstCrc32.Compute(file, 8, 471)).CopyTo(file, 4);
@@ -116,7 +127,8 @@ namespace IxsaTra.Tests
 
             Assert.True(result.IsSuccess, result.ErrorMessage);
             Assert.Equal(Path.Combine(_output, Path.GetFileNameWithoutExtension(source) + "_Repaired.pst"), result.RepairedPstPath);
-            Assert.Equal(ReadSubjectsAndBodies(source), ReadSubjectsAndBodies(result.RepairedPstPath));
+            Assert.Equal(FolderTree(source), FolderTree(result.RepairedPstPath));
+            Assert.Contains("Inbox()", FolderTree(result.RepairedPstPath));
             Assert.Equal(new[] { "Subject 1|Body 1|a.txt:attached text", "Subject 2|Body 2|", "Subject 3|Body 3|" }, ReadSubjectsAndBodies(result.RepairedPstPath));
             Assert.False(Directory.Exists(_tempRoot) && Directory.EnumerateFileSystemEntries(_tempRoot).Any());
         }
