@@ -2751,7 +2751,7 @@ namespace IxsaTra.Services
 
         /// <summary>
         /// Rewrites the header of the file in place so that its stored file length and last AMap
-        /// offset match the file as it is now. Both CRCs are then recomputed. This runs on every
+        /// offset match the file as it is now, and cbPMapFree is zero. Both CRCs are then recomputed. This runs on every
         /// candidate during scoring, and again on the final copy, because copying and earlier
         /// repairs can leave the stored values out of step with the real file. Returns false when
         /// the file is shorter than the 564-byte header, when no valid AMap page is found, or when
@@ -2838,6 +2838,9 @@ namespace IxsaTra.Services
                     // ranges start at byte 8 and cover offsets 184 and 192, so changing either
                     // field afterwards would make both CRCs wrong.
                     WriteUInt64(header, 192, lastAmapOffset);
+
+                    // cbPMapFree (offset 208) SHOULD be zero; older Outlook files carry a value.
+                    WriteUInt64(header, 208, 0);
 
                     //
                     // Outlook/Aspose structural requirements.

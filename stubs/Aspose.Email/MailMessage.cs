@@ -1,5 +1,4 @@
 // Stand-in for Aspose.Email (paid library, not available here): a mail message saved as an HTML page, handed on to MimeKit.
-using System.Globalization;
 using System.Net;
 using System.Text;
 using MimeKit;
@@ -30,7 +29,7 @@ namespace Aspose.Email
         public Encoding PreferredTextEncoding { get; set; } = Encoding.UTF8;
 
         /// <summary>
-        /// Writes the message as an HTML page: a table of its headers, then its HTML body (or its text body, escaped).
+        /// Writes the message as an HTML page holding its body only: the HTML body, or the text body escaped.
         /// Inline images keep their cid: sources; the caller puts the pictures in.
         /// </summary>
         public void Save(Stream stream, HtmlSaveOptions options)
@@ -46,20 +45,7 @@ namespace Aspose.Email
             var html = new StringBuilder();
             html.Append("<!DOCTYPE html>\r\n<html>\r\n<head>\r\n<meta http-equiv=\"Content-Type\" content=\"text/html; charset=")
                 .Append(encoding.WebName).Append("\">\r\n<title>").Append(WebUtility.HtmlEncode(_message.Subject ?? string.Empty))
-                .Append("</title>\r\n</head>\r\n<body>\r\n<table class=\"message-header\">\r\n");
-            AppendHeader(html, "From:", Addresses(_message.From));
-            if (_message.Headers.Contains(HeaderId.Date))
-            {
-                AppendHeader(html, "Sent:", _message.Date.ToLocalTime().ToString("f", CultureInfo.CurrentCulture));
-            }
-
-            AppendHeader(html, "To:", Addresses(_message.To));
-            AppendHeader(html, "Cc:", Addresses(_message.Cc));
-            AppendHeader(html, "Bcc:", Addresses(_message.Bcc));
-            AppendHeader(html, "Subject:", _message.Subject);
-            AppendHeader(html, "Attachments:", string.Join("; ", _message.Attachments.Select(a => a.ContentDisposition?.FileName ?? a.ContentType.Name)
-                .Where(n => !string.IsNullOrEmpty(n))));
-            html.Append("</table>\r\n<hr>\r\n<div class=\"message-body\">\r\n");
+                .Append("</title>\r\n</head>\r\n<body>\r\n<div class=\"message-body\">\r\n");
             if (_message.HtmlBody is { } htmlBody)
             {
                 html.Append(new HtmlToHtml { FilterComments = true, HtmlTagCallback = KeepBodyContent }.Convert(htmlBody));
@@ -71,22 +57,6 @@ namespace Aspose.Email
 
             html.Append("\r\n</div>\r\n</body>\r\n</html>\r\n");
             stream.Write(encoding.GetBytes(html.ToString()));
-        }
-
-        private static string Addresses(InternetAddressList list)
-        {
-            return string.Join("; ", list.Mailboxes.Select(m => string.IsNullOrEmpty(m.Address) ? m.Name
-                : string.IsNullOrEmpty(m.Name) || m.Name.Equals(m.Address, StringComparison.OrdinalIgnoreCase) ? m.Address
-                : m.Name + " <" + m.Address + ">"));
-        }
-
-        private static void AppendHeader(StringBuilder html, string label, string? value)
-        {
-            if (!string.IsNullOrWhiteSpace(value))
-            {
-                html.Append("<tr><th align=\"left\" valign=\"top\">").Append(label).Append("</th><td>")
-                    .Append(WebUtility.HtmlEncode(value)).Append("</td></tr>\r\n");
-            }
         }
 
         // The message's own page frame (html, head, body, title, base, meta) is dropped so the page keeps one body.

@@ -150,6 +150,24 @@ namespace IxsaTra.Tests
         }
 
         [Fact]
+        public async Task NonzeroCbPMapFreeIsClearedAndTheFileRepairs()
+        {
+            string source = WriteSample("pmapfree");
+            byte[] damaged = File.ReadAllBytes(source);
+            BitConverter.GetBytes(12800UL).CopyTo(damaged, 208);
+            SetHeaderCrcs(damaged);
+            Array.Clear(damaged, 4, 4);
+            File.WriteAllBytes(source, damaged);
+
+            PstRepairResult result = await Repair(new RepairPst(), source);
+
+            Assert.True(result.IsSuccess, result.ErrorMessage);
+            Assert.Equal(Path.Combine(_output, Path.GetFileNameWithoutExtension(source) + "_Repaired.pst"), result.RepairedPstPath);
+            Assert.Equal(0UL, BitConverter.ToUInt64(File.ReadAllBytes(result.RepairedPstPath), 208));
+            Assert.Equal(new[] { "Subject 1|Body 1|a.txt:attached text", "Subject 2|Body 2|", "Subject 3|Body 3|" }, ReadSubjectsAndBodies(result.RepairedPstPath));
+        }
+
+        [Fact]
         public async Task ZeroedNbtRootIsRebuiltByDeepRecovery()
         {
             string source = WriteSample("root");
