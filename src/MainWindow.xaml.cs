@@ -2,6 +2,7 @@ using Aspose.Email.Mapi;
 using Aspose.Email.Storage.Pst;
 using Aspose.Imaging;
 using Aspose.Imaging.ImageOptions;
+using Ganss.Xss;
 using LicenseApi;
 using Microsoft.Win32;
 using IxsaTra.loggers;
@@ -38,6 +39,15 @@ namespace IxsaTra
 
 
         private string _previewTempFolder;
+        private string _previewHtmlFile;
+
+        // Mail HTML is not trusted: scripts, event handlers and script links are removed before it
+        // goes into the script-enabled preview page. cid: and data: image sources stay for the
+        // inline images, and mailto: links for the link handler.
+        private static readonly HtmlSanitizer _mailHtmlSanitizer = new HtmlSanitizer
+        {
+            AllowedSchemes = { "cid", "data", "mailto" }
+        };
 
         private readonly Dictionary<string, MapiAttachment> _previewAttachments = new Dictionary<string, MapiAttachment>();
         private readonly Dictionary<string, string> _previewAttachmentFiles = new Dictionary<string, string>();
@@ -1010,6 +1020,7 @@ namespace IxsaTra
 
                 if (!string.IsNullOrWhiteSpace(body))
                 {
+                    body = _mailHtmlSanitizer.Sanitize(body);
                     body = ReplaceInlineImages(body, message);
                     body = MakeUrlsClickable(body);
                     return body;
@@ -1020,6 +1031,7 @@ namespace IxsaTra
 
                 if (!string.IsNullOrWhiteSpace(body))
                 {
+                    body = _mailHtmlSanitizer.Sanitize(body);
                     body = ReplaceInlineImages(body, message);
                     body = MakeUrlsClickable(body);
                     return body;
@@ -1450,21 +1462,28 @@ namespace IxsaTra
                 if (string.IsNullOrWhiteSpace(html))
                     return html;
 
-                var urlPattern = @"(?<![""'>=])(https?://[^\s<""']+)";
+                // Tags (with their attributes), style blocks and existing links are matched first
+                // and kept as they are, so only URLs in the text become links.
+                var urlPattern = @"(<a\b.*?</a>|<style\b.*?</style>|<[^>]*>)|(?<![""'>=])(https?://[^\s<""']+)";
 
                 return Regex.Replace(
                     html,
                     urlPattern,
                     match =>
                     {
-                        var cleanUrl = match.Value.TrimEnd('.', ',', ';', ':', ')', ']', '}');
+                        if (match.Groups[1].Success)
+                            return match.Value;
+
+                        // The text is HTML, so an entity such as &amp; is decoded before the URL is
+                        // encoded once for the link.
+                        var cleanUrl = WebUtility.HtmlDecode(match.Value).TrimEnd('.', ',', ';', ':', ')', ']', '}');
 
                         if (string.IsNullOrWhiteSpace(cleanUrl))
                             return match.Value;
 
                         return "<a href=\"" + HtmlEncode(cleanUrl) + "\">" +HtmlEncode(cleanUrl) + "</a>";
                     },
-                    RegexOptions.IgnoreCase);
+                    RegexOptions.IgnoreCase | RegexOptions.Singleline);
             }
             catch (Exception ex)
             {
@@ -1866,10 +1885,26 @@ namespace IxsaTra
                 }
 
                 _previewTempFolder = null;
+                DeletePreviewHtmlFile();
             }
             catch (Exception ex)
             {
                 CLogger.GetObject().WriteLog("CleanupPreviewAttachments failed: " + ex);
+            }
+        }
+
+        private void DeletePreviewHtmlFile()
+        {
+            try
+            {
+                if (!string.IsNullOrWhiteSpace(_previewHtmlFile) && File.Exists(_previewHtmlFile))
+                    File.Delete(_previewHtmlFile);
+
+                _previewHtmlFile = null;
+            }
+            catch (Exception ex)
+            {
+                CLogger.GetObject().WriteLog("DeletePreviewHtmlFile failed: " + ex);
             }
         }
 
@@ -1969,6 +2004,10 @@ namespace IxsaTra
                 File.WriteAllText(htmlFilePath , html , Encoding.UTF8);
 
                 browser.Navigate(new Uri(htmlFilePath));
+
+                // The page this one replaces is no longer shown, so its file is deleted.
+                DeletePreviewHtmlFile();
+                _previewHtmlFile = htmlFilePath;
             }
             catch
             {
@@ -1981,7 +2020,7 @@ namespace IxsaTra
 
             try
             {
-                _viewModel.Cleanup();
+                // Close asks first; the view model is cleaned up in Window_Closing only after Yes.
                 Close();
             }
             catch (Exception ex)
@@ -2112,6 +2151,7 @@ namespace IxsaTra
                     return;
                 }
 
+                _viewModel.Cleanup();
                 _viewModel.CleanupTemporaryPstFiles();
                 CleanupPreviewAttachments();
             }

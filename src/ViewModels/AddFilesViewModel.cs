@@ -317,8 +317,7 @@ namespace IxsaTra.ViewModels
 
         /// <summary>
         /// Finds the deepest folder that every path starts with by walking the first path up one
-        /// parent at a time. The check is a plain text prefix, so C:\Mail and C:\Mailbox give
-        /// C:\Mail even though neither lies inside the other.
+        /// parent at a time. The prefix ends at a separator, so C:\Mail and C:\Mailbox give C:\.
         /// </summary>
         private string GetCommonDirectory(string[] directories)
         {
@@ -335,7 +334,9 @@ namespace IxsaTra.ViewModels
                 {
                     // Each later path can only make current shorter, so the result is never deeper
                     // than any input folder.
-                    while (!path.StartsWith(current, StringComparison.OrdinalIgnoreCase))
+                    while (!(path + Path.DirectorySeparatorChar).StartsWith(
+                        current.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar,
+                        StringComparison.OrdinalIgnoreCase))
                     {
                         string parent = Path.GetDirectoryName(current);
 

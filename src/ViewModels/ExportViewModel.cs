@@ -578,6 +578,13 @@ namespace IxsaTra.ViewModels
 
         private async Task ExportAsync()
         {
+            // This blocks a second export while one runs. It stands outside the try, so the
+            // finally of the call that returns here does not clear the running export's flag.
+            if (IsExporting)
+            {
+                return;
+            }
+
             try
             {
                 LicenseController licenseController = new LicenseController(CToolDetails.ToolId, CToolDetails.ToolName);
@@ -611,13 +618,6 @@ namespace IxsaTra.ViewModels
                         return;
 
                     }
-                }
-
-                // This blocks a second export while one runs. IsExporting is set only after all
-                // prompts, and it is always cleared in finally.
-                if (IsExporting)
-                {
-                    return;
                 }
 
                 if (_selectedPstNodes is null || _selectedPstNodes.Count == 0)
@@ -1126,7 +1126,8 @@ namespace IxsaTra.ViewModels
                     return false;
                 }
 
-                foreach (DateRangeItem range in DateRanges)
+                // A copy is read, since the list may change on the UI thread while this runs.
+                foreach (DateRangeItem range in DateRanges.ToArray())
                 {
                     var startDate = range.StartDate.Date;
                     // The end of a range is widened to the last tick of its end day, so the end
@@ -1619,11 +1620,18 @@ namespace IxsaTra.ViewModels
             {
                 string sourceName = Path.GetFileNameWithoutExtension(sourcePstPath);
                 // The suffix is the local time of day to the second. Example: source "Inbox.pst"
-                // at 14:05:09 becomes "Inbox.repaired140509.pst". Two exports of the same source
-                // within one second get the same name.
+                // at 14:05:09 becomes "Inbox.repaired140509.pst".
                 string timeSuffix = DateTime.Now.ToString("HHmmss");
+                string repairedName = sourceName + ".repaired" + timeSuffix;
 
-                return sourceName + ".repaired" + timeSuffix + ".pst";
+                // A name the destination already holds, as a whole file or as parts, gets a number,
+                // so a second source of the same name in the same second does not replace the first.
+                for (int copy = 2; Directory.EnumerateFiles(DestinationPath, repairedName + "*.pst").Any(); copy++)
+                {
+                    repairedName = sourceName + ".repaired" + timeSuffix + "_" + copy;
+                }
+
+                return repairedName + ".pst";
             }
             catch (Exception ex)
             {

@@ -1038,7 +1038,11 @@ namespace IxsaTra.ViewModels
                                 PstFolderNode childNode = CreateFolderNode(subFolder, repairedPath, string.Empty, token);
 
                                 if (childNode != null)
+                                {
+                                    // The Parent link lets UpdatePstStats climb to the PST root.
+                                    childNode.Parent = pstRoot;
                                     pstRoot.Children.Add(childNode);
+                                }
                             }
 
                             token.ThrowIfCancellationRequested();
@@ -1355,8 +1359,9 @@ namespace IxsaTra.ViewModels
 
                     if (childNode != null)
                     {
-                        // Parent is set only here, for nodes created below another folder node.
-                        // UpdatePstStats climbs these links to reach the top of the tree.
+                        // Parent is set here for nodes created below another folder node, and in
+                        // LoadRepairedPstTreeAsync for top-level folders. UpdatePstStats climbs
+                        // these links to reach the top of the tree.
                         childNode.Parent = node;
                         node.Children.Add(childNode);
                     }

@@ -181,6 +181,12 @@ namespace IxsaTra.Tests
             await WaitFor(() => !addFiles.IsSearching);
 
             Assert.Equal(new[] { first, second, nested }, addFiles.PstFiles.Select(f => f.FilePath));
+
+            // The configured-profile option starts on New Outlook, whose folders include Documents.
+            string outlookFile = Path.Combine(Directory.CreateDirectory(Path.Combine(_home, "Documents")).FullName, "outlook.pst");
+            File.Copy(first, outlookFile);
+            addFiles.IsConfiguredProfile = true;
+            await WaitFor(() => addFiles.PstFiles.Any(f => f.FilePath == outlookFile));
         }
 
         [Fact]
@@ -210,7 +216,9 @@ namespace IxsaTra.Tests
             await _main.LoadFolderItemsAsync(root.Children[1]);
             Assert.Equal(new[] { "Sent 1", "Sent 2", "Sent 3" }, _main.PreviewItems.Select(i => i.Subject));
             await _main.LoadFolderItemsAsync(root.Children[0]);
+            _main.SelectedFolder = root.Children[0];
 
+            Assert.Equal(30 + 3 + 1 + 1, _main.SelectedPstTotalItems);
             Assert.Equal(30, _main.PreviewItems.Count);
             PstPreviewItem second = _main.PreviewItems[1];
             Assert.Equal("Inbox 2", second.Subject);
@@ -238,6 +246,24 @@ namespace IxsaTra.Tests
             Assert.Matches(@"second\.repaired\d{6}\.pst$", written[1]);
             Assert.All(written, file => Assert.Equal(new[] { 25, 3, 1, 1 }, Counts(file)));
             Assert.Contains(MessageBox.Shown, t => t.StartsWith("You are using the Demo version."));
+        }
+
+        [Fact]
+        public async Task ASecondClickLeavesTheRunningExportAloneAndSourcesOfOneNameKeepBothOutputs()
+        {
+            string other = Path.Combine(Directory.CreateDirectory(Path.Combine(_mail, "other")).FullName, "box.pst");
+            File.Copy(WriteMailbox("box"), other);
+            ExportViewModel export = await OpenExport(Path.Combine(_mail, "box.pst"), other);
+            export.DestinationPath = Directory.CreateDirectory(Path.Combine(_home, "export")).FullName;
+
+            export.ExportCommand.Execute(null);
+            export.ExportCommand.Execute(null);
+
+            Assert.True(export.IsExporting);
+            await WaitFor(() => !export.IsExporting);
+            string[] written = Directory.GetFiles(export.DestinationPath);
+            Assert.Equal(2, written.Length);
+            Assert.All(written, file => Assert.Equal(new[] { 25, 3, 1, 1 }, Counts(file)));
         }
 
         [Fact]
