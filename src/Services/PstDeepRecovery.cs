@@ -7320,9 +7320,9 @@ namespace IxsaTra.Services
 
         /// <summary>
         /// Rewrites every AMap page from scratch, starting at 17408 and then every 253952 bytes,
-        /// for each page that fits. A page is marked allocated only if it belongs to a recovered
-        /// tree page or block. Anything else, including data the scan missed, becomes free. The
-        /// header is then updated so ValidateAllocationMaps agrees.
+        /// for each page that fits. A page is marked allocated only if it belongs to a map page, a
+        /// recovered tree page or block. Anything else, including data the scan missed, becomes
+        /// free. The header is then updated so ValidateAllocationMaps agrees.
         /// </summary>
         private bool RepairAllocationMaps(
             string pstPath,
@@ -7386,6 +7386,29 @@ namespace IxsaTra.Services
 
                         // Mark the AMap page itself as allocated.
                         bitmap[0] = 0xFF;
+
+                        // The fixed map pages that follow it stay allocated too: a PMap every 8
+                        // AMaps, an FMap at AMap 128 and then every 496, and an FPMap at AMap
+                        // 8192 and then every 3968 (MS-PST 2.2.2.7).
+                        ulong amapIndex =
+                            (amapOffset - FirstAmapOffset) / AmapInterval;
+
+                        if (amapIndex % 8 == 0)
+                        {
+                            bitmap[1] = 0xFF;
+                        }
+
+                        if (amapIndex >= 128 &&
+                            (amapIndex - 128) % 496 == 0)
+                        {
+                            bitmap[2] = 0xFF;
+                        }
+
+                        if (amapIndex >= 8192 &&
+                            (amapIndex - 8192) % 3968 == 0)
+                        {
+                            bitmap[3] = 0xFF;
+                        }
 
                         amapBitmaps[amapOffset] =
                             bitmap;

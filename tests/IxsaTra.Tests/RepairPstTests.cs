@@ -183,9 +183,8 @@ namespace IxsaTra.Tests
             Assert.True(result.IsSuccess, result.ErrorMessage);
             byte[] repaired = File.ReadAllBytes(result.RepairedPstPath);
             Assert.Equal(original.AsSpan(216, 32).ToArray(), repaired.AsSpan(216, 32).ToArray());
-            // The rebuilt AMap marks every page and block, trailers included; only the PMap page,
-            // which deep recovery leaves out, differs from the writer's map.
-            Assert.Equal(original.AsSpan(0x4400 + 2, 494).ToArray(), repaired.AsSpan(0x4400 + 2, 494).ToArray());
+            // The rebuilt AMap marks every page and block, trailers included, and the PMap page.
+            Assert.Equal(original.AsSpan(0x4400, 496).ToArray(), repaired.AsSpan(0x4400, 496).ToArray());
             Assert.Equal(new[] { "Subject 1|Body 1|a.txt:attached text", "Subject 2|Body 2|", "Subject 3|Body 3|" }, ReadSubjectsAndBodies(result.RepairedPstPath));
         }
 
