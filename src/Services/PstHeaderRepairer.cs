@@ -152,12 +152,19 @@ namespace IxsaTra.Services
                         "Final PST header synchronization failed.");
                 }
 
+                // The header is read back, so the result carries the EOF and CRCs just stored.
+                byte[] finalBuffer =
+                    ReadHeader(
+                        workingPath);
+
                 return new HeaderValidationResult
                 {
                     Success = true,
                     WasRepaired = crcChanged,
                     WorkingPath = workingPath,
-                    Header = repairedHeader
+                    Header = PstHeader.FromBytes(
+                        finalBuffer,
+                        finalBuffer.Length)
                 };
             }
             catch (Exception exception)
@@ -838,8 +845,8 @@ namespace IxsaTra.Services
                     0,
                     buffer.Length);
 
-                // Errors are logged and swallowed, so callers must validate what they wrote rather
-                // than rely on this call succeeding.
+                // Errors are logged and rethrown, so a header that did not reach the disk fails
+                // the caller's attempt.
                 stream.Flush(true);
             }
             catch (Exception exception)
@@ -850,6 +857,8 @@ namespace IxsaTra.Services
                         exception.Message,
                         692,
                         "WriteHeader");
+
+                throw;
             }
         }
 
@@ -1025,14 +1034,30 @@ namespace IxsaTra.Services
                     return false;
                 }
 
-                // checked is used so that the conversion of a file length into the eight-byte
-                // field throws instead of wrapping. A negative length would fail here.
-                WriteUInt64(
-                    buffer,
-                    RootFileEofOffset,
-                    checked(
-                        (ulong)
-                        info.Length));
+                // checked is used so that the conversion of a file length into the field throws
+                // instead of wrapping. A negative length would fail here. ibFileEof is eight bytes
+                // at 184 in a Unicode header; an ANSI header keeps four bytes at 168 and its NBT
+                // root at 184.
+                if (PstHeader.FromBytes(
+                        buffer,
+                        buffer.Length).IsUnicode)
+                {
+                    WriteUInt64(
+                        buffer,
+                        RootFileEofOffset,
+                        checked(
+                            (ulong)
+                            info.Length));
+                }
+                else
+                {
+                    WriteUInt32(
+                        buffer,
+                        168,
+                        checked(
+                            (uint)
+                            info.Length));
+                }
 
                 buffer[SentinelOffset] =
                     128;

@@ -54,5 +54,31 @@ namespace IxsaTra.Tests
             Assert.Equal(0x900A00UL, header.BbtIb);
             Assert.Equal(0x379AA90Eu, PstCrc32.Compute(SampleHeader(), 8, 471));
         }
+
+        [Fact]
+        public void NormalRepairLeavesASoundAnsiHeaderAsItWas()
+        {
+            // An ANSI header: wVer 14, a four-byte ibFileEof at 168, the NBT root (bid, ib) at 184.
+            var file = new byte[0x4600];
+            BitConverter.GetBytes(0x4E444221u).CopyTo(file, 0);
+            BitConverter.GetBytes((ushort)0x4D53).CopyTo(file, 8);
+            BitConverter.GetBytes((ushort)14).CopyTo(file, 10);
+            BitConverter.GetBytes((ushort)19).CopyTo(file, 12);
+            file[14] = 1;
+            file[15] = 1;
+            BitConverter.GetBytes((uint)file.Length).CopyTo(file, 168);
+            BitConverter.GetBytes(0x21u).CopyTo(file, 184);
+            BitConverter.GetBytes(0x4400u).CopyTo(file, 188);
+            file[460] = 0x80;
+            BitConverter.GetBytes(PstCrc32.Compute(file, 8, 471)).CopyTo(file, 4);
+            string source = Path.Combine(_folder, "ansi.pst");
+            string working = Path.Combine(_folder, "ansi_repaired.pst");
+            File.WriteAllBytes(source, file);
+
+            HeaderValidationResult result = new PstHeaderRepairer().Repair(source, working);
+
+            Assert.True(result.Success, result.ErrorMessage);
+            Assert.Equal(file.AsSpan(0, 512).ToArray(), File.ReadAllBytes(working).AsSpan(0, 512).ToArray());
+        }
     }
 }
