@@ -2,9 +2,11 @@ using System.Text;
 using Aspose.Email.Mapi;
 using Aspose.Email.Storage.Pst;
 using IxsaTra.Models;
+using IxsaTra.Models.Physical;
 using IxsaTra.Models.Recovery;
 using IxsaTra.Services;
 using IxsaTra.Services.Nbt;
+using IxsaTra.Services.Physical;
 using Xunit;
 
 namespace IxsaTra.Tests
@@ -333,6 +335,15 @@ namespace IxsaTra.Tests
             Assert.Equal(PstRecoveryStatus.Failed, refused.Status);
             Assert.Equal(string.Empty, refused.OutputPath);
             Assert.False(File.Exists(report.OutputPath));
+        }
+
+        [Fact]
+        public void BlockWhoseSizeRunsPastTheFileEndIsNotValid()
+        {
+            string source = WriteSample("block");
+            var block = new PhysicalBlock { Offset = 512, Size = ulong.MaxValue - 256 };
+
+            Assert.False(new PhysicalBlockValidator().Validate(source, block));
         }
 
         [Fact]

@@ -24,8 +24,9 @@ public sealed class PhysicalBlockValidator
                 return false;
             }
 
-            // Offset + Size can wrap for very large values and pass this test.
-            if (block.Size == 0 || block.Offset + block.Size > (ulong)info.Length)
+            // Size is compared with the room left after Offset, so a very large Size cannot wrap
+            // the sum and pass this test.
+            if (block.Size == 0 || block.Size > (ulong)info.Length - block.Offset)
             {
                 return false;
             }
