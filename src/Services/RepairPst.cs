@@ -2915,12 +2915,17 @@ namespace IxsaTra.Services
 
                 FileInfo updated = new FileInfo(pstPath);
 
-                // The whole file is read here only to take its first 564 bytes. On a large file
-                // this costs memory in proportion to the file's size.
-                byte[] verify =
-                    File.ReadAllBytes(pstPath)
-                        .Take(564)
-                        .ToArray();
+                // Only the first 564 bytes are read back, whatever the file's size.
+                byte[] verify = new byte[564];
+
+                using (FileStream verifyStream = new FileStream(
+                    pstPath,
+                    FileMode.Open,
+                    FileAccess.Read,
+                    FileShare.Read))
+                {
+                    verifyStream.ReadExactly(verify, 0, verify.Length);
+                }
 
                 ulong verifyEof =
                     ReadUInt64(
