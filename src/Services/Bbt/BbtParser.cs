@@ -52,7 +52,8 @@ public sealed class BbtParser
         }
         catch
         {
-            return new List<BbtPage>();
+            // A failed read is null, which the validator refuses, not an empty page list.
+            return null;
         }
     }
 }

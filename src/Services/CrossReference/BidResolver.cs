@@ -14,6 +14,12 @@ public sealed class BidResolver
         {
             foreach (var page in pages ?? new List<BbtPage>())
             {
+                // The corruption detector's lists can hold null pages; they are skipped.
+                if (page == null)
+                {
+                    continue;
+                }
+
                 foreach (var entry in page.Entries)
                 {
                     if (entry.Bid == bid)

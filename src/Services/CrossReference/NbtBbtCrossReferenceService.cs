@@ -14,6 +14,12 @@ public sealed class NbtBbtCrossReferenceService
 
             foreach (var bbt in bbtPages ?? new List<BbtPage>())
             {
+                // Null pages, as the corruption detectors list them, are skipped.
+                if (bbt == null)
+                {
+                    continue;
+                }
+
                 foreach (var entry in bbt.Entries)
                 {
                     // Duplicate Bids collapse into one entry in the set, so duplicates are not
@@ -25,6 +31,11 @@ public sealed class NbtBbtCrossReferenceService
             var broken = 0;
             foreach (var nbt in nbtPages ?? new List<NbtPage>())
             {
+                if (nbt == null)
+                {
+                    continue;
+                }
+
                 foreach (var entry in nbt.Entries)
                 {
                     // Zero means no reference and is never counted. An entry can add 2 when both

@@ -53,7 +53,8 @@ public sealed class NbtParser
         }
         catch
         {
-            return new List<NbtPage>();
+            // A failed read is null, which the validator refuses, not an empty page list.
+            return null;
         }
     }
 }
