@@ -58,8 +58,9 @@ public sealed class ForensicRecoveryService
             }
 
             report.PhysicalBlockCandidates = blocks.Count;
-            report.NbtCandidates = new NbtParser().Parse(sourcePath, cancellationToken).Count;
-            report.BbtCandidates = new BbtParser().Parse(sourcePath, cancellationToken).Count;
+            // The parsers give null when the source cannot be read.
+            report.NbtCandidates = (new NbtParser().Parse(sourcePath, cancellationToken) ?? throw new IOException("The NBT pages could not be read.")).Count;
+            report.BbtCandidates = (new BbtParser().Parse(sourcePath, cancellationToken) ?? throw new IOException("The BBT pages could not be read.")).Count;
             IReadOnlyList<string> headerCandidates = new PstHeaderRepairer().CreateRecoveryCandidates(sourcePath, outputFolder, baseName);
             report.HeaderCandidates = headerCandidates.Count;
             foreach (string headerCandidate in headerCandidates)
