@@ -64,7 +64,7 @@ namespace IxsaTra
                 // Initialize license status
                 InitializeLicenseStatus();
 
-                Title = CToolDetails.ToolTile;
+                Title = CToolDetails.ToolTitle;
 
                 if (DataContext is MainViewModel mainViewModel)
                 {
@@ -1805,7 +1805,7 @@ namespace IxsaTra
                         {
                             MessageBox.Show(
                                 "The attachment file is no longer available:\n\n" + filePath,
-                                CToolDetails.ToolTile,
+                                CToolDetails.ToolTitle,
                                 MessageBoxButton.OK,
                                 MessageBoxImage.Warning);
 
@@ -1830,7 +1830,7 @@ namespace IxsaTra
                     {
                         CLogger.GetObject().WriteLog("Unable to open attachment: " + ex);
 
-                        MessageBox.Show("Unable to open the attachment.\n\n" + ex.Message,CToolDetails.ToolTile,
+                        MessageBox.Show("Unable to open the attachment.\n\n" + ex.Message,CToolDetails.ToolTitle,
                                         MessageBoxButton.OK, MessageBoxImage.Warning);
                     }
 
@@ -2080,7 +2080,7 @@ namespace IxsaTra
             subscriptionRequestModels.Add(subscriptionRequestModel);
 
             string requestFilePath = LicenceControler.GenerateCustomLicenceRequest(subscriptionRequestModels);
-            MessageBox.Show("Please share this file with our customer support: support@mailtool.example. \n" + requestFilePath, CToolDetails.ToolTile, MessageBoxButton.OK, MessageBoxImage.Information);
+            MessageBox.Show("Please share this file with our customer support: support@mailtool.example. \n" + requestFilePath, CToolDetails.ToolTitle, MessageBoxButton.OK, MessageBoxImage.Information);
 
         }
 
@@ -2145,7 +2145,7 @@ namespace IxsaTra
         {
             try
             {
-                if (MessageBox.Show("Are you sure you want to exit from the Application?", CToolDetails.ToolTile, MessageBoxButton.YesNo, MessageBoxImage.Information) == MessageBoxResult.No)
+                if (MessageBox.Show("Are you sure you want to exit from the Application?", CToolDetails.ToolTitle, MessageBoxButton.YesNo, MessageBoxImage.Information) == MessageBoxResult.No)
                 {
                     e.Cancel = true;
                     return;

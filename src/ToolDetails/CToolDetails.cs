@@ -5,7 +5,7 @@ namespace IxsaTra.ToolDetails
     /// </summary>
     public static class CToolDetails
     {
-        public const string ToolTile = "Solrevo PST Repair";
+        public const string ToolTitle = "Solrevo PST Repair";
         public const string ToolName = "Solrevo PST Repair";
         public const int ToolId = 1;
         public const int ModuleId = 1;

@@ -181,7 +181,7 @@ namespace IxsaTra.ViewModels
             {
                 MessageBox.Show(
                     "Unable to select PST files.\n\n" + ex.Message,
-                    ToolDetails.CToolDetails.ToolTile,
+                    ToolDetails.CToolDetails.ToolTitle,
                     MessageBoxButton.OK,
                     MessageBoxImage.Error);
             }
@@ -239,7 +239,7 @@ namespace IxsaTra.ViewModels
                     + filePath
                     + "\n\n"
                     + ex.Message,
-                    ToolDetails.CToolDetails.ToolTile,
+                    ToolDetails.CToolDetails.ToolTitle,
                     MessageBoxButton.OK,
                     MessageBoxImage.Error);
             }
@@ -309,7 +309,7 @@ namespace IxsaTra.ViewModels
 
                 MessageBox.Show(
                     "Unable to determine common path.\n\n" + ex.Message,
-                    ToolDetails.CToolDetails.ToolTile,
+                    ToolDetails.CToolDetails.ToolTitle,
                     MessageBoxButton.OK,
                     MessageBoxImage.Error);
             }
@@ -390,7 +390,7 @@ namespace IxsaTra.ViewModels
                     {
                         MessageBox.Show(
                             "Please select a drive.",
-                            ToolDetails.CToolDetails.ToolTile,
+                            ToolDetails.CToolDetails.ToolTitle,
                             MessageBoxButton.OK,
                             MessageBoxImage.Warning);
 
@@ -411,7 +411,7 @@ namespace IxsaTra.ViewModels
 
                 MessageBox.Show(
                     "Please select Search Selected Drive or Search All Drive.",
-                    ToolDetails.CToolDetails.ToolTile,
+                    ToolDetails.CToolDetails.ToolTitle,
                     MessageBoxButton.OK,
                     MessageBoxImage.Warning);
             }
@@ -428,7 +428,7 @@ namespace IxsaTra.ViewModels
 
                 MessageBox.Show(
                     "Unable to search PST files.\n\n" + ex.Message,
-                    ToolDetails.CToolDetails.ToolTile,
+                    ToolDetails.CToolDetails.ToolTitle,
                     MessageBoxButton.OK,
                     MessageBoxImage.Error);
             }
@@ -454,7 +454,7 @@ namespace IxsaTra.ViewModels
             {
                 MessageBox.Show(
                     "Unable to search the selected drive.\n\n" + ex.Message,
-                    ToolDetails.CToolDetails.ToolTile,
+                    ToolDetails.CToolDetails.ToolTitle,
                     MessageBoxButton.OK,
                     MessageBoxImage.Error);
             }
@@ -481,7 +481,7 @@ namespace IxsaTra.ViewModels
             {
                 MessageBox.Show(
                     "Unable to search PST files.\n\n" + ex.Message,
-                    ToolDetails.CToolDetails.ToolTile,
+                    ToolDetails.CToolDetails.ToolTitle,
                     MessageBoxButton.OK,
                     MessageBoxImage.Error);
             }
@@ -528,7 +528,7 @@ namespace IxsaTra.ViewModels
 
                 MessageBox.Show(
                     "Unable to select storage path.\n\n" + ex.Message,
-                    ToolDetails.CToolDetails.ToolTile,
+                    ToolDetails.CToolDetails.ToolTitle,
                     MessageBoxButton.OK,
                     MessageBoxImage.Error);
             }
@@ -648,7 +648,7 @@ namespace IxsaTra.ViewModels
             {
                 MessageBox.Show(
                     "Unable to add PST files.\n\n" + ex.Message,
-                    ToolDetails.CToolDetails.ToolTile,
+                    ToolDetails.CToolDetails.ToolTitle,
                     MessageBoxButton.OK,
                     MessageBoxImage.Error);
             }
@@ -700,7 +700,7 @@ namespace IxsaTra.ViewModels
             {
                 MessageBox.Show(
                    "Unable to load available drives.\n\n" + ex.Message,
-                   ToolDetails.CToolDetails.ToolTile,
+                   ToolDetails.CToolDetails.ToolTitle,
                    MessageBoxButton.OK,
                    MessageBoxImage.Error);
             }
@@ -772,7 +772,7 @@ namespace IxsaTra.ViewModels
             {
                 MessageBox.Show(
                     "Unable to search all drives.\n\n" + ex.Message,
-                    ToolDetails.CToolDetails.ToolTile,
+                    ToolDetails.CToolDetails.ToolTitle,
                     MessageBoxButton.OK,
                     MessageBoxImage.Error);
             }
@@ -797,7 +797,7 @@ namespace IxsaTra.ViewModels
                 {
                     MessageBox.Show(
                         "No available drives were found.",
-                        ToolDetails.CToolDetails.ToolTile,
+                        ToolDetails.CToolDetails.ToolTitle,
                         MessageBoxButton.OK,
                         MessageBoxImage.Warning);
 
@@ -835,7 +835,7 @@ namespace IxsaTra.ViewModels
             {
                 MessageBox.Show(
                     "Unable to search all drives.\n\n" + ex.Message,
-                    ToolDetails.CToolDetails.ToolTile,
+                    ToolDetails.CToolDetails.ToolTitle,
                     MessageBoxButton.OK,
                     MessageBoxImage.Error);
             }
@@ -1010,7 +1010,7 @@ namespace IxsaTra.ViewModels
             {
                 MessageBox.Show(
                     "Unable to load configured profile.\n\n" + ex.Message,
-                    ToolDetails.CToolDetails.ToolTile,
+                    ToolDetails.CToolDetails.ToolTitle,
                     MessageBoxButton.OK,
                     MessageBoxImage.Error);
             }
@@ -1096,7 +1096,7 @@ namespace IxsaTra.ViewModels
                 {
                     MessageBox.Show(
                         "No PST files were found in the configured Outlook profile.",
-                        ToolDetails.CToolDetails.ToolTile,
+                        ToolDetails.CToolDetails.ToolTitle,
                         MessageBoxButton.OK,
                         MessageBoxImage.Warning);
 
@@ -1138,7 +1138,7 @@ namespace IxsaTra.ViewModels
             {
                 MessageBox.Show(
                     "Unable to add profile PST files.\n\n" + ex.Message,
-                    ToolDetails.CToolDetails.ToolTile,
+                    ToolDetails.CToolDetails.ToolTitle,
                     MessageBoxButton.OK,
                     MessageBoxImage.Error);
             }
@@ -1162,7 +1162,7 @@ namespace IxsaTra.ViewModels
                     "Unable to find New Outlook PST files." +
                         "\n\n" +
                         ex.Message,
-                    ToolDetails.CToolDetails.ToolTile,
+                    ToolDetails.CToolDetails.ToolTitle,
                     MessageBoxButton.OK,
                     MessageBoxImage.Error);
             }
@@ -1419,7 +1419,7 @@ namespace IxsaTra.ViewModels
                     "Unable to find PST files for New Outlook Profile." +
                         "\n\n" +
                         ex.Message,
-                    ToolDetails.CToolDetails.ToolTile,
+                    ToolDetails.CToolDetails.ToolTitle,
                     MessageBoxButton.OK,
                     MessageBoxImage.Error);
 
@@ -1447,7 +1447,7 @@ namespace IxsaTra.ViewModels
                 MessageBox.Show(
                     "Unable to load Outlook profile.\n\n" +
                     ex.Message,
-                    ToolDetails.CToolDetails.ToolTile,
+                    ToolDetails.CToolDetails.ToolTitle,
                     MessageBoxButton.OK,
                     MessageBoxImage.Error);
             }
@@ -1477,7 +1477,7 @@ namespace IxsaTra.ViewModels
                 {
                     MessageBox.Show(
                         "Please select at least one PST file.",
-                        ToolDetails.CToolDetails.ToolTile,
+                        ToolDetails.CToolDetails.ToolTitle,
                         MessageBoxButton.OK,
                         MessageBoxImage.Warning);
 
@@ -1681,7 +1681,7 @@ namespace IxsaTra.ViewModels
                         {
                             MessageBox.Show(
                                 "Please share this file to our customer support: support@vendor.example",
-                                ToolDetails.CToolDetails.ToolTile,
+                                ToolDetails.CToolDetails.ToolTitle,
                                 MessageBoxButton.OK,
                                 MessageBoxImage.Information);
                         }
@@ -1705,7 +1705,7 @@ namespace IxsaTra.ViewModels
                         MessageBox.Show(
                             "Unable to process PST files.\n\n"
                             + ex.Message,
-                            ToolDetails.CToolDetails.ToolTile,
+                            ToolDetails.CToolDetails.ToolTitle,
                             MessageBoxButton.OK,
                             MessageBoxImage.Error);
                     }
@@ -1728,7 +1728,7 @@ namespace IxsaTra.ViewModels
 
                 MessageBox.Show(
                     "Unable to process PST files.\n\n" + ex.Message,
-                    ToolDetails.CToolDetails.ToolTile,
+                    ToolDetails.CToolDetails.ToolTitle,
                     MessageBoxButton.OK,
                     MessageBoxImage.Error);
             }
@@ -1765,13 +1765,13 @@ namespace IxsaTra.ViewModels
                     {
 
                         case LicenseApi.ModuleStatus.Invalid:
-                            MessageBox.Show("Your Solrevo PST Repair license is no longer valid. Please renew your license to continue using the Software.", ToolDetails.CToolDetails.ToolTile,
+                            MessageBox.Show("Your Solrevo PST Repair license is no longer valid. Please renew your license to continue using the Software.", ToolDetails.CToolDetails.ToolTitle,
                             MessageBoxButton.OK,
                             MessageBoxImage.Information);
                             return;
 
                         case LicenseApi.ModuleStatus.DemoExpired:
-                            MessageBox.Show("Renew now to restore full access and continue repair PST file(s) without interruption.", ToolDetails.CToolDetails.ToolTile,
+                            MessageBox.Show("Renew now to restore full access and continue repair PST file(s) without interruption.", ToolDetails.CToolDetails.ToolTitle,
                             MessageBoxButton.OK,
                             MessageBoxImage.Information);
                             return;
@@ -2031,7 +2031,7 @@ namespace IxsaTra.ViewModels
                 MessageBox.Show(
                     "Unable to load repaired PST files.\n\n" +
                     ex.Message,
-                    ToolDetails.CToolDetails.ToolTile,
+                    ToolDetails.CToolDetails.ToolTitle,
                     MessageBoxButton.OK,
                     MessageBoxImage.Error
                 );

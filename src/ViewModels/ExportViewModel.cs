@@ -485,7 +485,7 @@ namespace IxsaTra.ViewModels
                 {
                     MessageBox.Show(
                         "End date must be greater than start date.",
-                        CToolDetails.ToolTile,
+                        CToolDetails.ToolTitle,
                         MessageBoxButton.OK,
                         MessageBoxImage.Information);
                     return;
@@ -503,7 +503,7 @@ namespace IxsaTra.ViewModels
 
                 MessageBox.Show(
                     "Unable to add date range.\n\n" + ex.Message,
-                    CToolDetails.ToolTile,
+                    CToolDetails.ToolTitle,
                     MessageBoxButton.OK,
                     MessageBoxImage.Error);
             }
@@ -520,7 +520,7 @@ namespace IxsaTra.ViewModels
                 {
                     MessageBox.Show(
                         "Please select a date range to remove.",
-                        CToolDetails.ToolTile,
+                        CToolDetails.ToolTitle,
                         MessageBoxButton.OK,
                         MessageBoxImage.Information);
                     return;
@@ -541,7 +541,7 @@ namespace IxsaTra.ViewModels
 
                 MessageBox.Show(
                     "Unable to remove the selected date range.\n\n" + ex.Message,
-                    CToolDetails.ToolTile,
+                    CToolDetails.ToolTitle,
                     MessageBoxButton.OK,
                     MessageBoxImage.Error);
             }
@@ -602,7 +602,7 @@ namespace IxsaTra.ViewModels
                     {
                         MessageBox.Show(
                            "Your Solrevo PST Repair license is no longer valid. Please renew your license to continue using the Software.",
-                           CToolDetails.ToolTile,
+                           CToolDetails.ToolTitle,
                             MessageBoxButton.OK,
                             MessageBoxImage.Information);
                         return;
@@ -612,7 +612,7 @@ namespace IxsaTra.ViewModels
                     {
                         MessageBox.Show(
                             "Renew now to restore full access and continue repair PST file(s) without interruption.",
-                            CToolDetails.ToolTile,
+                            CToolDetails.ToolTitle,
                             MessageBoxButton.OK,
                             MessageBoxImage.Information);
                         return;
@@ -624,7 +624,7 @@ namespace IxsaTra.ViewModels
                 {
                     MessageBox.Show(
                         "No PST file is selected.",
-                        CToolDetails.ToolTile,
+                        CToolDetails.ToolTitle,
                         MessageBoxButton.OK,
                         MessageBoxImage.Information);
                     return;
@@ -634,7 +634,7 @@ namespace IxsaTra.ViewModels
                 {
                     MessageBox.Show(
                         "Please select a valid destination folder.",
-                        CToolDetails.ToolTile,
+                        CToolDetails.ToolTitle,
                         MessageBoxButton.OK,
                         MessageBoxImage.Information);
                     return;
@@ -647,7 +647,7 @@ namespace IxsaTra.ViewModels
                 {
                     MessageBox.Show(
                         "Please enter a valid split size.",
-                        CToolDetails.ToolTile,
+                        CToolDetails.ToolTitle,
                         MessageBoxButton.OK,
                         MessageBoxImage.Information);
                     return;
@@ -657,7 +657,7 @@ namespace IxsaTra.ViewModels
                 {
                     MessageBox.Show(
                         "Please add at least one date range.",
-                        CToolDetails.ToolTile,
+                        CToolDetails.ToolTitle,
                         MessageBoxButton.OK,
                         MessageBoxImage.Information);
                     return;
@@ -669,7 +669,7 @@ namespace IxsaTra.ViewModels
                 {
                     MessageBox.Show(
                         "Every end date must be greater than its start date.",
-                        CToolDetails.ToolTile,
+                        CToolDetails.ToolTitle,
                         MessageBoxButton.OK,
                         MessageBoxImage.Information);
                     return;
@@ -689,7 +689,7 @@ namespace IxsaTra.ViewModels
                 {
                     MessageBoxResult result = MessageBox.Show(
                         "You are using the Demo version. Only 25 items per folder will be exported for each PST.\n\nDo you want to continue?",
-                        CToolDetails.ToolTile,
+                        CToolDetails.ToolTitle,
                         MessageBoxButton.OKCancel,
                         MessageBoxImage.Information);
 
@@ -739,7 +739,7 @@ namespace IxsaTra.ViewModels
                     MessageBox.Show(
                         "PST export completed successfully.\n\n" +
                         $"Created files: {exportedFileCount}",
-                        CToolDetails.ToolTile,
+                        CToolDetails.ToolTitle,
                         MessageBoxButton.OK,
                         MessageBoxImage.Information);
                 }
@@ -747,7 +747,7 @@ namespace IxsaTra.ViewModels
                 {
                     MessageBox.Show(
                         "No PST file was created.",
-                        CToolDetails.ToolTile,
+                        CToolDetails.ToolTitle,
                         MessageBoxButton.OK,
                         MessageBoxImage.Information);
                 }                  
@@ -762,7 +762,7 @@ namespace IxsaTra.ViewModels
 
                 MessageBox.Show(
                     "Unable to export PST.\n\n" + ex.Message,
-                    CToolDetails.ToolTile,
+                    CToolDetails.ToolTitle,
                     MessageBoxButton.OK,
                     MessageBoxImage.Error);
             }

@@ -305,7 +305,7 @@ namespace IxsaTra.ViewModels
                 if (selectedNodes.Count == 0)
                 {
                     MessageBox.Show("Please select at least one PST file.",
-                                    CToolDetails.ToolTile,
+                                    CToolDetails.ToolTitle,
                                     MessageBoxButton.OK,
                                     MessageBoxImage.Information);
                     return;
@@ -323,7 +323,7 @@ namespace IxsaTra.ViewModels
                 CLogger.GetObject().WriteLog("Download failed: " + ex, 340, nameof(Download));
 
                 MessageBox.Show("Unable to open Export window.\n\n" + ex.Message,
-                                CToolDetails.ToolTile,
+                                CToolDetails.ToolTitle,
                                 MessageBoxButton.OK,
                                 MessageBoxImage.Error);
             }
@@ -365,7 +365,7 @@ namespace IxsaTra.ViewModels
 
                 MessageBox.Show(
                     "Unable to open Add Files window.\n\n" + ex.Message,
-                    CToolDetails.ToolTile,
+                    CToolDetails.ToolTitle,
                     MessageBoxButton.OK,
                     MessageBoxImage.Error);
             }
@@ -1477,7 +1477,7 @@ namespace IxsaTra.ViewModels
                 if (selectedNodes.Count == 0)
                 {
                     MessageBox.Show("Please select at least one PST file.",
-                                    CToolDetails.ToolTile,
+                                    CToolDetails.ToolTitle,
                                     MessageBoxButton.OK,
                                     MessageBoxImage.Information);
                     return;
@@ -1485,7 +1485,7 @@ namespace IxsaTra.ViewModels
 
                 var result = MessageBox.Show(
                     "Are you sure you want to remove the selected PST file(s)?",
-                    CToolDetails.ToolTile,
+                    CToolDetails.ToolTitle,
                     MessageBoxButton.YesNo,
                     MessageBoxImage.Question);
 
@@ -1568,7 +1568,7 @@ namespace IxsaTra.ViewModels
 
                 MessageBox.Show(
                     "Unable to remove selected PST files.\n\n" + ex.Message,
-                    CToolDetails.ToolTile,
+                    CToolDetails.ToolTitle,
                     MessageBoxButton.OK,
                     MessageBoxImage.Error);
             }
@@ -2164,7 +2164,7 @@ namespace IxsaTra.ViewModels
                 CLogger.GetObject().WriteLog("AddRepairedPstAsync failed | " + ex.Message, 2673, nameof(AddRepairedPstAsync));
 
                 MessageBox.Show("Unable to load PST.\n\n" + ex.Message,
-                                CToolDetails.ToolTile,
+                                CToolDetails.ToolTitle,
                                 MessageBoxButton.OK,
                                 MessageBoxImage.Error);
             }
@@ -2513,7 +2513,7 @@ namespace IxsaTra.ViewModels
 
                 MessageBox.Show(
                     "Unable to process PST files.\n\n" + ex.Message,
-                    CToolDetails.ToolTile,
+                    CToolDetails.ToolTitle,
                     MessageBoxButton.OK,
                     MessageBoxImage.Error);
             }

@@ -15,7 +15,7 @@ namespace IxsaTra.Views
             try
             {
                 InitializeComponent();
-                Title = ToolDetails.CToolDetails.ToolTile;
+                Title = ToolDetails.CToolDetails.ToolTitle;
             }
             catch (System.Exception ex)
             {

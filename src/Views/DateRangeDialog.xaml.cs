@@ -12,7 +12,7 @@ namespace IxsaTra.Views
         public DateRangeDialog()
         {
             InitializeComponent();
-            Title = CToolDetails.ToolTile;
+            Title = CToolDetails.ToolTitle;
         }
 
         private void Ok_Click(object sender, RoutedEventArgs e)
@@ -20,7 +20,7 @@ namespace IxsaTra.Views
             // Both dates are required, but nothing checks that the start is on or before the end.
             if (StartDatePicker.SelectedDate == null || EndDatePicker.SelectedDate == null)
             {
-                MessageBox.Show("Please select start date and end date.", CToolDetails.ToolTile, MessageBoxButton.OK, MessageBoxImage.Information);
+                MessageBox.Show("Please select start date and end date.", CToolDetails.ToolTitle, MessageBoxButton.OK, MessageBoxImage.Information);
                 return;
             }
 

@@ -24,7 +24,7 @@ namespace IxsaTra.Views
             {
                 InitializeComponent();
                 _toolVersion = toolVersion;
-                Title = CToolDetails.ToolTile;
+                Title = CToolDetails.ToolTitle;
                 // The view model is given this window, so it is built only after
                 // InitializeComponent has created the controls.
                 DataContext = new ExportViewModel(selectedPstNodes, this);
@@ -38,7 +38,7 @@ namespace IxsaTra.Views
 
                 MessageBox.Show(
                     "Unable to open Export window.\n\n" + ex.Message,
-                    CToolDetails.ToolTile,
+                    CToolDetails.ToolTitle,
                     MessageBoxButton.OK,
                     MessageBoxImage.Error);
 
@@ -249,7 +249,7 @@ namespace IxsaTra.Views
                 {
                     var demoConfirmation = MessageBox.Show(
                         "You are using the Demo version. Only 25 items per folder will be exported for each PST.\n\nDo you want to continue?",
-                        CToolDetails.ToolTile,
+                        CToolDetails.ToolTitle,
                         MessageBoxButton.OKCancel,
                         MessageBoxImage.Information);
 

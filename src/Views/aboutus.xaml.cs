@@ -11,7 +11,7 @@ namespace IxsaTra.Views
 		public aboutus()
 		{
 			InitializeComponent();
-			Title = CToolDetails.ToolTile;
+			Title = CToolDetails.ToolTitle;
 			ToolName.Text = CToolDetails.ToolName + " v1.0.0.1";
 			// HomeLink is turned into a string and then into a Uri so its host can be read. A
 			// relative or malformed value throws here and the window fails to open.

@@ -42,7 +42,7 @@ namespace IxsaTra.Views
 					var licenceKey = tbLicenseKey.Text.Trim();
 					if (string.IsNullOrWhiteSpace(licenceKey))
 					{
-						MessageBox.Show("Please enter a license key.", CToolDetails.ToolTile, MessageBoxButton.OK, MessageBoxImage.Information);
+						MessageBox.Show("Please enter a license key.", CToolDetails.ToolTitle, MessageBoxButton.OK, MessageBoxImage.Information);
 						return;
 					}
 
@@ -53,7 +53,7 @@ namespace IxsaTra.Views
 					var path = LicenseFilePathTextBox.Text.Trim();
 					if (string.IsNullOrWhiteSpace(path) || !System.IO.File.Exists(path))
 					{
-						MessageBox.Show("Please select a valid license file.", CToolDetails.ToolTile, MessageBoxButton.OK, MessageBoxImage.Information);
+						MessageBox.Show("Please select a valid license file.", CToolDetails.ToolTitle, MessageBoxButton.OK, MessageBoxImage.Information);
 						return;
 					}
 
@@ -65,17 +65,17 @@ namespace IxsaTra.Views
 					// The controller's message is preferred, and a generic text is used when it is
 					// empty.
 					MessageBox.Show(string.IsNullOrWhiteSpace(outMessage) ? "License activation failed." : outMessage,
-						CToolDetails.ToolTile, MessageBoxButton.OK, MessageBoxImage.Error);
+						CToolDetails.ToolTitle, MessageBoxButton.OK, MessageBoxImage.Error);
 					return;
 				}
 
-				MessageBox.Show("License activated successfully.", CToolDetails.ToolTile, MessageBoxButton.OK, MessageBoxImage.Information);
+				MessageBox.Show("License activated successfully.", CToolDetails.ToolTitle, MessageBoxButton.OK, MessageBoxImage.Information);
 				m_isLicActivated = true;
 			}
 			catch (Exception ex)
 			{
 				// Exceptions are shown to the user but are not logged.
-				MessageBox.Show(ex.Message, CToolDetails.ToolTile, MessageBoxButton.OK, MessageBoxImage.Error);
+				MessageBox.Show(ex.Message, CToolDetails.ToolTitle, MessageBoxButton.OK, MessageBoxImage.Error);
 			}
 		}
 
@@ -110,7 +110,7 @@ namespace IxsaTra.Views
 				List<SubscriptionRequestModel> requestList = new List<SubscriptionRequestModel>();
 				requestList.Add(request);
 				string reqFilename = licController.GenerateCustomLicenceRequest(requestList);
-				MessageBox.Show(@"Please share this file with our support team: Support@solrevo.example " + reqFilename, CToolDetails.ToolTile,
+				MessageBox.Show(@"Please share this file with our support team: Support@solrevo.example " + reqFilename, CToolDetails.ToolTitle,
 				                MessageBoxButton.OK, MessageBoxImage.Information);
 			}
 			catch (Exception)

@@ -205,7 +205,7 @@ namespace IxsaTra.Views
     {
         public ExportFiles(List<PstFolderNode> selectedPstNodes, ToolVersion toolVersion)
         {
-            Title = CToolDetails.ToolTile;
+            Title = CToolDetails.ToolTitle;
             DataContext = new ExportViewModel(selectedPstNodes, this);
         }
     }
