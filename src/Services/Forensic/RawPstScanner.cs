@@ -36,8 +36,7 @@ public sealed class RawPstScanner
                 var page = new byte[PageSize];
                 stream.Position = offset;
 
-                var read = stream.Read(page, 0, page.Length);
-                if (read != page.Length)
+                if (stream.Read(page, 0, page.Length) != page.Length)
                 {
                     break;
                 }
