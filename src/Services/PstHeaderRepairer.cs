@@ -468,10 +468,10 @@ namespace IxsaTra.Services
                             : (ushort)23);
 
                     result.Add(
-                        (ushort)15);
+                        15);
 
                     result.Add(
-                        (ushort)14);
+                        14);
 
                     return result;
                 }
@@ -494,25 +494,25 @@ namespace IxsaTra.Services
                             : (ushort)14);
 
                     result.Add(
-                        (ushort)23);
+                        23);
 
                     result.Add(
-                        (ushort)24);
+                        24);
 
                     return result;
                 }
 
                 result.Add(
-                    (ushort)23);
+                    23);
 
                 result.Add(
-                    (ushort)24);
+                    24);
 
                 result.Add(
-                    (ushort)15);
+                    15);
 
                 result.Add(
-                    (ushort)14);
+                    14);
 
                 return result;
             }
