@@ -523,7 +523,7 @@ namespace IxsaTra.Services
                 }
 
                 return
-                    (uint)buffer[offset] |
+                    buffer[offset] |
                     ((uint)buffer[offset + 1] << 8) |
                     ((uint)buffer[offset + 2] << 16) |
                     ((uint)buffer[offset + 3] << 24);

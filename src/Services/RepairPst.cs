@@ -2479,7 +2479,7 @@ namespace IxsaTra.Services
                 }
 
                 return
-                    (ulong)buffer[offset] |
+                    buffer[offset] |
                     ((ulong)buffer[offset + 1] << 8) |
                     ((ulong)buffer[offset + 2] << 16) |
                     ((ulong)buffer[offset + 3] << 24) |
