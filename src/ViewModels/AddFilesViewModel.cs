@@ -163,9 +163,7 @@ namespace IxsaTra.ViewModels
                     CheckPathExists = true
                 };
 
-                bool? result = openFileDialog.ShowDialog();
-
-                if (result != true)
+                if (openFileDialog.ShowDialog() != true)
                 {
                     return;
                 }
@@ -507,9 +505,7 @@ namespace IxsaTra.ViewModels
                     folderDialog.InitialDirectory = StoragePath;
                 }
 
-                bool? result = folderDialog.ShowDialog();
-
-                if (result == true
+                if (folderDialog.ShowDialog() == true
                     && !string.IsNullOrWhiteSpace(folderDialog.FolderName))
                 {
                     StoragePath = folderDialog.FolderName;
