@@ -1563,7 +1563,7 @@ namespace IxsaTra.ViewModels
 
                         int failedFileCount = 0;
 
-                        string singleFailedFile = string.Empty;
+                        string lastFailedFile = string.Empty;
 
                         foreach (var file in corruptFiles)
                         {
@@ -1616,10 +1616,10 @@ namespace IxsaTra.ViewModels
                                     "Failed",
                                     StringComparison.OrdinalIgnoreCase))
                                 {
-                                    // singleFailedFile keeps only the last failed path; it is used
+                                    // lastFailedFile keeps only the last failed path; it is used
                                     // only to decide whether to show the one-file notice below.
                                     failedFileCount++;
-                                    singleFailedFile = file.FilePath;
+                                    lastFailedFile = file.FilePath;
 
                                     await _mainViewModel.AddFailedPstAsync(
                                         file.FilePath
@@ -1635,7 +1635,7 @@ namespace IxsaTra.ViewModels
                                 if (file != null)
                                 {
                                     failedFileCount++;
-                                    singleFailedFile = file.FilePath;
+                                    lastFailedFile = file.FilePath;
                                     file.Remark =
                                         "Failed: Please share this file to our customer support: support@vendor.example";
                                     OnPropertyChanged(nameof(PstFiles));
@@ -1673,7 +1673,7 @@ namespace IxsaTra.ViewModels
                         // The support notice shows only when exactly one file failed; with two or
                         // more failures no summary message is shown.
                         if (failedFileCount == 1
-                            && !string.IsNullOrWhiteSpace(singleFailedFile))
+                            && !string.IsNullOrWhiteSpace(lastFailedFile))
                         {
                             MessageBox.Show(
                                 "Please share this file to our customer support: support@vendor.example",
@@ -1924,7 +1924,7 @@ namespace IxsaTra.ViewModels
         {
             try
             {
-                var selectedFiles = PstFiles
+                var succeededFiles = PstFiles
                     .Where(x =>
                         x.IsSelected &&
                         string.Equals(
@@ -1942,7 +1942,7 @@ namespace IxsaTra.ViewModels
                             StringComparison.OrdinalIgnoreCase))
                     .ToList();
 
-                foreach (var file in selectedFiles)
+                foreach (var file in succeededFiles)
                 {
                     try
                     {
@@ -2213,7 +2213,7 @@ namespace IxsaTra.ViewModels
                     return;
                 }
 
-                var requiredSelectableFiles =
+                var selectableFiles =
                     PstFiles
                         .Where(x =>
                             x != null &&
@@ -2221,9 +2221,9 @@ namespace IxsaTra.ViewModels
                                 x.FilePath))
                         .ToList();
 
-                bool allRequiredSelected =
-                    requiredSelectableFiles.Count > 0 &&
-                    requiredSelectableFiles.All(
+                bool allSelected =
+                    selectableFiles.Count > 0 &&
+                    selectableFiles.All(
                         x => x.IsSelected);
 
                 // The flag is raised before the change notice so any binding that writes
@@ -2231,7 +2231,7 @@ namespace IxsaTra.ViewModels
                 _isUpdatingAllSelection = true;
 
                 _isAllPstSelected =
-                    allRequiredSelected;
+                    allSelected;
 
                 OnPropertyChanged(
                     nameof(IsAllPstSelected)
