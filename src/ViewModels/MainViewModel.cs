@@ -473,7 +473,7 @@ namespace IxsaTra.ViewModels
                                 // The token comes from _cancellationTokenSource when one exists
                                 // and is None otherwise. Cancelling it ends the enumeration, and
                                 // the outer catch swallows the exception.
-                                cancellationTokenForPreview().ThrowIfCancellationRequested();
+                                GetPreviewCancellationToken().ThrowIfCancellationRequested();
 
                                 // A message that fails to convert is logged and left out. The rest
                                 // of the folder still loads.
@@ -541,7 +541,7 @@ namespace IxsaTra.ViewModels
             }
         }
 
-        private CancellationToken cancellationTokenForPreview()
+        private CancellationToken GetPreviewCancellationToken()
         {
             try
             {
@@ -549,7 +549,7 @@ namespace IxsaTra.ViewModels
             }
             catch (Exception ex)
             {
-                CLogger.GetObject().WriteLog(ex.Message, 643, nameof(cancellationTokenForPreview));
+                CLogger.GetObject().WriteLog(ex.Message, 643, nameof(GetPreviewCancellationToken));
                 return CancellationToken.None;
             }
         }
