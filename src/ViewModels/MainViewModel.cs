@@ -336,20 +336,20 @@ namespace IxsaTra.ViewModels
         {
             try
             {
-                var openInWindow = new AddFiles
+                var addFilesWindow = new AddFiles
                 {
                     Owner = Application.Current.MainWindow,
                     ShowInTaskbar = false
                 };
 
                 var vm = new AddFilesViewModel(this, _repairPst);
-                openInWindow.DataContext = vm;
+                addFilesWindow.DataContext = vm;
 
                 vm.RequestClose += () =>
                 {
                     try
                     {
-                        openInWindow.Close();
+                        addFilesWindow.Close();
                     }
                     catch (Exception ex)
                     {
@@ -357,7 +357,7 @@ namespace IxsaTra.ViewModels
                     }
                 };
 
-                openInWindow.ShowDialog();
+                addFilesWindow.ShowDialog();
             }
             catch (Exception ex)
             {
