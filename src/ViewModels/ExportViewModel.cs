@@ -950,8 +950,7 @@ namespace IxsaTra.ViewModels
                     // This name comes from the temporary path, including its dot and GUID prefix.
                     // In the split path it stays as is, and in the single-file path it is renamed
                     // after the move.
-                    string pstDisplayName = Path.GetFileNameWithoutExtension(outputPath);
-                    targetPst.Store.ChangeDisplayName(pstDisplayName);
+                    targetPst.Store.ChangeDisplayName(Path.GetFileNameWithoutExtension(outputPath));
 
                     CopyFolderRecursive(
                         sourcePst,
