@@ -17,7 +17,7 @@ namespace IxsaTra.loggers
 
         private string m_FileName = "";
 
-        private string CurrentFilePath = "";
+        private string m_CurrentFilePath = "";
 
         /// <summary>
         /// Rollover threshold of 10 MiB (10485760 bytes).
@@ -31,11 +31,11 @@ namespace IxsaTra.loggers
         /// </summary>
         private CLogger()
         {
-            int ProcessID =
+            int processId =
                 System.Diagnostics.Process.GetCurrentProcess().Id;
 
             m_FileName =
-                "Pprt" + ProcessID.ToString();
+                "Pprt" + processId.ToString();
 
             m_objMutex =
                 new Mutex(false, "SPST" + m_FileName);
@@ -63,31 +63,31 @@ namespace IxsaTra.loggers
             [CallerLineNumber]
             int lineNumber = 0,
             [CallerMemberName]
-            string FunName = "")
+            string memberName = "")
         {
             try
             {
                
                 // Serialises the file writes; the finally block always attempts the release.
                 m_objMutex.WaitOne();
-                string Sepr = " : ";
+                string separator = " : ";
 
-                string[] Text =
+                string[] fields =
                 {
                     DateTime.Now.ToString("dd MM yy HH:mm:ss"),
-                    FunName,
+                    memberName,
                     lineNumber.ToString(),
                     text
                 };
 
-                string FinalLog =
-                    string.Join(Sepr, Text);
+                string logLine =
+                    string.Join(separator, fields);
 
                 ///Setting Log
 
-                if (string.IsNullOrEmpty(CurrentFilePath))
+                if (string.IsNullOrEmpty(m_CurrentFilePath))
                 {
-                    string[] lineNumbers =
+                    string[] fileNameParts =
                     {
                         DateTime.Now.ToString("yyyyMMdd_HHmmss"),
                         ".txt"
@@ -96,45 +96,45 @@ namespace IxsaTra.loggers
                     // string.Join puts the file prefix between the two parts, giving
                     // Pprt<pid><timestamp>.txt, for example Pprt1234 followed by
                     // 20240101_120000.txt.
-                    string NewFileName =
-                        string.Join(m_FileName, lineNumbers);
+                    string newFileName =
+                        string.Join(m_FileName, fileNameParts);
 
-                    CurrentFilePath =
+                    m_CurrentFilePath =
                         CLogger.GetLogFilePath(
-                            NewFileName);
+                            newFileName);
                 }
 
                 // The length is read from this object after the file is ensured, and that length
                 // decides rollover.
-                var objInfo =
-                    new FileInfo(CurrentFilePath);
+                var fileInfo =
+                    new FileInfo(m_CurrentFilePath);
 
-                if (!File.Exists(CurrentFilePath))
+                if (!File.Exists(m_CurrentFilePath))
                 {
-                    File.Create(CurrentFilePath).Close();
+                    File.Create(m_CurrentFilePath).Close();
                 }
 
                 // Above the limit, a new timestamped name is chosen and this write goes into the
                 // new file.
-                if (objInfo.Length > m_MaxFileSize)
+                if (fileInfo.Length > m_MaxFileSize)
                 {
-                    string[] lineNumbers =
+                    string[] fileNameParts =
                     {
                         DateTime.Now.ToString("yyyyMMdd_HHmmss"),
                         ".txt"
                     };
 
-                    string NewFileName =
-                        string.Join(m_FileName, lineNumbers);
+                    string newFileName =
+                        string.Join(m_FileName, fileNameParts);
 
-                    CurrentFilePath =
-                        GetLogFilePath(NewFileName);
+                    m_CurrentFilePath =
+                        GetLogFilePath(newFileName);
                 }
 
                 // The newline comes before the entry, so a new file starts with an empty line.
                 File.AppendAllText(
-                    CurrentFilePath,
-                    Environment.NewLine + FinalLog);
+                    m_CurrentFilePath,
+                    Environment.NewLine + logLine);
 
                 return;
             }
@@ -159,13 +159,13 @@ namespace IxsaTra.loggers
         /// Returns an empty string if the directory cannot be resolved or created.
         /// </summary>
         public static string GetLogFilePath(
-            string FileNameWithExtAndWithoutDir)
+            string fileName)
         {
-            string fileName = "";
+            string logFilePath = "";
 
             try
             {
-                string JobLogDirectory =
+                string logDirectory =
                     Path.Combine(
                         Path.GetDirectoryName(
                             Path.GetFullPath(
@@ -175,21 +175,21 @@ namespace IxsaTra.loggers
                         "Config",
                         "Logs");
 
-                if (!Directory.Exists(JobLogDirectory))
-                    Directory.CreateDirectory(JobLogDirectory);
+                if (!Directory.Exists(logDirectory))
+                    Directory.CreateDirectory(logDirectory);
 
                 var rawPath = Path.Combine(
-                    JobLogDirectory,
-                    FileNameWithExtAndWithoutDir);
+                    logDirectory,
+                    fileName);
 
-                fileName = EnsureLongPath(rawPath);
+                logFilePath = EnsureLongPath(rawPath);
             }
-            catch (Exception Mess)
+            catch (Exception ex)
             {
-                 Console.WriteLine(Mess.Message);
+                 Console.WriteLine(ex.Message);
             }
 
-            return fileName;
+            return logFilePath;
         }
 
         /// <summary>
