@@ -825,16 +825,16 @@ namespace IxsaTra
                         if (attachment.IsInline || !string.IsNullOrWhiteSpace(contentId))
                             continue;
 
-                        var rawName = GetAttachmentFileName(attachment);
+                        var fileName = GetAttachmentFileName(attachment);
 
-                        var tempFilePath = SavePreviewAttachment(attachment, rawName);
+                        var tempFilePath = SavePreviewAttachment(attachment, fileName);
 
                         if (string.IsNullOrWhiteSpace(tempFilePath) || !File.Exists(tempFilePath))
                             continue;
 
                         var encodedFilePath = Uri.EscapeDataString(tempFilePath);
 
-						var extension = Path.GetExtension(rawName).ToLowerInvariant();
+						var extension = Path.GetExtension(fileName).ToLowerInvariant();
 
 						bool isImage =
 							extension == ".jpg" ||
@@ -855,7 +855,7 @@ namespace IxsaTra
 							"\">");
 
                         html.Append("📎 ");
-                        html.Append(HtmlEncode(rawName));
+                        html.Append(HtmlEncode(fileName));
                         html.Append("</a>");
                     }
                     catch (Exception ex)
@@ -1391,14 +1391,14 @@ namespace IxsaTra
 
                         if (!string.IsNullOrWhiteSpace(contentId))
                         {
-                            string cid1 =
+                            string plainCidSource =
                                 "cid:" + contentId;
 
-                            string cid2 =
+                            string bracketedCidSource =
                                 "cid:<" + contentId + ">";
 
-                            if (string.Equals(currentSrc, cid1, StringComparison.OrdinalIgnoreCase) ||
-                                string.Equals(currentSrc, cid2, StringComparison.OrdinalIgnoreCase))
+                            if (string.Equals(currentSrc, plainCidSource, StringComparison.OrdinalIgnoreCase) ||
+                                string.Equals(currentSrc, bracketedCidSource, StringComparison.OrdinalIgnoreCase))
                             {
                                 matchFound = true;
                             }
