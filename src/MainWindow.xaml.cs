@@ -624,9 +624,7 @@ namespace IxsaTra
 							Aspose.Imaging.Image.Load(inputStream))
 					using (var pngStream = new MemoryStream())
 					{
-						var pngOptions = new Aspose.Imaging.ImageOptions.PngOptions();
-
-						webpImage.Save(pngStream, pngOptions);
+						webpImage.Save(pngStream, new PngOptions());
 
 						imageBase64 =
 							Convert.ToBase64String(
@@ -943,9 +941,7 @@ namespace IxsaTra
                 if (message == null)
                     return string.Empty;
 
-                var conversionOptions = new MailConversionOptions();
-
-                var mailMessage = message.ToMailMessage(conversionOptions);
+                var mailMessage = message.ToMailMessage(new MailConversionOptions());
 
                 mailMessage.PreferredTextEncoding = Encoding.UTF8;
 
@@ -1441,9 +1437,7 @@ namespace IxsaTra
                 using (var image = Aspose.Imaging.Image.Load(input))
                 using (var output = new MemoryStream())
                 {
-                    var pngOptions = new PngOptions();
-
-                    image.Save(output, pngOptions);
+                    image.Save(output, new PngOptions());
 
                     return output.ToArray();
                 }
@@ -2038,30 +2032,27 @@ namespace IxsaTra
 
         private void Button_Click(object sender, RoutedEventArgs e)
         {
-            string url = CToolDetails.BuyNowLink;
             Process.Start(new ProcessStartInfo
             {
-                FileName = url,
+                FileName = CToolDetails.BuyNowLink,
                 UseShellExecute = true
             });
         }
 
         private void Contact_Click(object sender, RoutedEventArgs e)
         {
-            string url = CToolDetails.ContactLink;
             Process.Start(new ProcessStartInfo
             {
-                FileName = url,
+                FileName = CToolDetails.ContactLink,
                 UseShellExecute = true
             });
         }
 
         private void HowtoWork_Click(object sender, RoutedEventArgs e)
         {
-            string url = CToolDetails.HomeMainLink;
             Process.Start(new ProcessStartInfo
             {
-                FileName = url,
+                FileName = CToolDetails.HomeMainLink,
                 UseShellExecute = true
             });
         }
@@ -2133,10 +2124,9 @@ namespace IxsaTra
 
         private void btnbuy_Click(object sender, RoutedEventArgs e)
         {
-            string url = CToolDetails.BuyNowLink;
             Process.Start(new ProcessStartInfo
             {
-                FileName = url,
+                FileName = CToolDetails.BuyNowLink,
                 UseShellExecute = true
             });
         }
