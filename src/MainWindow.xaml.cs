@@ -2030,7 +2030,7 @@ namespace IxsaTra
             HelpPopup.IsOpen = true;
         }
 
-        private void Button_Click(object sender, RoutedEventArgs e)
+        private void BuyNow_Click(object sender, RoutedEventArgs e)
         {
             Process.Start(new ProcessStartInfo
             {
@@ -2122,7 +2122,7 @@ namespace IxsaTra
 
         }
 
-        private void btnbuy_Click(object sender, RoutedEventArgs e)
+        private void btnBuy_Click(object sender, RoutedEventArgs e)
         {
             Process.Start(new ProcessStartInfo
             {

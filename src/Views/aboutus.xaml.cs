@@ -32,7 +32,7 @@ namespace IxsaTra.Views
 			e.Handled = true;
 		}
 
-		private void Button_Click(object sender, RoutedEventArgs e)
+		private void Ok_Click(object sender, RoutedEventArgs e)
 		{
 			Close();
 		}
