@@ -155,16 +155,6 @@ namespace IxsaTra.Services
 
             public uint CRef { get; set; }
 
-            public ulong BID { get { return Bid; } set { Bid = value; } }
-
-            public ulong IB { get { return Ib; } set { Ib = value; } }
-
-            public uint cb { get { return Cb; } set { Cb = value; } }
-
-            public uint cRef { get { return CRef; } set { CRef = value; } }
-
-            public uint Ref { get { return CRef; } set { CRef = value; } }
-
             public ulong PageBid { get; set; }
 
             public int EntryOffset { get; set; }
@@ -8255,10 +8245,10 @@ namespace IxsaTra.Services
                     bbtEntries[bid] =
                         new BbtEntry
                         {
-                            BID = bid,
-                            IB = (ulong)offset,
-                            cb = (uint)cb,
-                            cRef = 1
+                            Bid = bid,
+                            Ib = (ulong)offset,
+                            Cb = (uint)cb,
+                            CRef = 1
                         };
 
                     CLogger.GetObject().WriteLog(
@@ -8333,10 +8323,10 @@ namespace IxsaTra.Services
                     bbtEntries[bid] =
                         new BbtEntry
                         {
-                            BID = bid,
-                            IB = (ulong)offset,
-                            cb = (uint)cb,
-                            cRef = 1
+                            Bid = bid,
+                            Ib = (ulong)offset,
+                            Cb = (uint)cb,
+                            CRef = 1
                         };
 
                     CLogger.GetObject().WriteLog(
