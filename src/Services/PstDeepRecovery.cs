@@ -4750,9 +4750,6 @@ namespace IxsaTra.Services
         {
             try
             {
-                const ulong FirstAmapOffset = 0x4400UL;
-                const ulong AmapInterval = 0x3E000UL;
-
                 if (fileLength <= FirstAmapOffset)
                 {
                     return 0;
@@ -7346,12 +7343,6 @@ namespace IxsaTra.Services
                         return false;
                     }
 
-                    const ulong FirstAmapOffset =
-                        (ulong)17408; // 0x4400
-
-                    const ulong AmapInterval =
-                        (ulong)253952; // 0x3E000
-
                     Dictionary<ulong,
                         byte[]> amapBitmaps =
                             new Dictionary<ulong,
@@ -7691,12 +7682,6 @@ namespace IxsaTra.Services
         {
             try
             {
-                const ulong FirstAmapOffset =
-                    (ulong)17408;
-
-                const ulong AmapInterval =
-                    (ulong)253952;
-
                 const ulong BitmapCoverage =
                     3968;
 
@@ -7952,12 +7937,6 @@ namespace IxsaTra.Services
                     {
                         return false;
                     }
-
-                    const ulong FirstAmapOffset =
-                        (ulong)17408;
-
-                    const ulong AmapInterval =
-                        (ulong)253952;
 
                     if (amapLast < FirstAmapOffset ||
                         amapLast >= fileLength)
