@@ -295,7 +295,7 @@ namespace IxsaTra.Services
                 }
 
                 // Verify both page type bytes.
-                if (page[496] != expectedType)
+                if (page[PageTrailerOffset] != expectedType)
                 {
                     return false;
                 }
@@ -2238,7 +2238,7 @@ namespace IxsaTra.Services
                         break;
                     }
 
-                    byte pageType1 = page[496];
+                    byte pageType1 = page[PageTrailerOffset];
                     byte pageType2 = page[497];
                     byte level = page[491];
 
@@ -2305,7 +2305,7 @@ namespace IxsaTra.Services
                         PstCrc32.Compute(
                             page,
                             0,
-                            496);
+                            PageDataSize);
 
                     if (storedCrc != actualCrc)
                     {
@@ -2379,7 +2379,7 @@ namespace IxsaTra.Services
                         continue;
                     }
 
-                    if (page[496] != expectedType)
+                    if (page[PageTrailerOffset] != expectedType)
                     {
                         continue;
                     }
@@ -2495,7 +2495,7 @@ namespace IxsaTra.Services
                     byte cbEntryActual = page[490];
                     byte level = page[491];
 
-                    if (page[496] != expectedType)
+                    if (page[PageTrailerOffset] != expectedType)
                     {
                         continue;
                     }
@@ -2668,7 +2668,7 @@ namespace IxsaTra.Services
                     return false;
                 }
 
-                if (page[496] != expectedType ||
+                if (page[PageTrailerOffset] != expectedType ||
                     page[497] != expectedType)
                 {
                     return false;
@@ -4666,36 +4666,36 @@ namespace IxsaTra.Services
 
                 WriteUInt32(
                     header,
-                    0,
+                    OffsetPstMagic,
                     PstMagic);
 
                 WriteUInt16(
                     header,
-                    8,
+                    OffsetClientMagic,
                     ClientMagic);
 
                 WriteUInt16(
                     header,
-                    10,
+                    OffsetUnicodeVersion,
                     UnicodeVersion);
 
                 WriteUInt16(
                     header,
-                    12,
+                    OffsetClientVersion,
                     ClientVersion);
 
-                header[14] = 1; // Windows platform create
-                header[15] = 1; // Windows platform access
+                header[OffsetPlatformCreate] = 1; // Windows platform create
+                header[OffsetPlatformAccess] = 1; // Windows platform access
 
                 WriteUInt64(
                     header,
-                    184,
+                    OffsetRootFileEof,
                     fileLength);
 
-                header[512] = 0x80; // Sentinel
+                header[OffsetSentinel] = 0x80; // Sentinel
 
                 byte crypt =
-                    header[513];
+                    header[OffsetCryptMethod];
 
                 if (crypt != 0x00 &&
                     crypt != 0x01 &&
@@ -4705,7 +4705,7 @@ namespace IxsaTra.Services
                     crypt = 0x00;
                 }
 
-                header[513] = crypt;
+                header[OffsetCryptMethod] = crypt;
 
                 header[514] = 0;
                 header[515] = 0;
@@ -4731,7 +4731,7 @@ namespace IxsaTra.Services
                     header[i] = 0xFF;
                 }
 
-                header[512] = 0x80;
+                header[OffsetSentinel] = 0x80;
             }
             catch (Exception ex)
             {
@@ -5097,11 +5097,11 @@ namespace IxsaTra.Services
 
             try
             {
-                byte[] page = new byte[512];
+                byte[] page = new byte[PageSize];
 
-                for (ulong offset = 512;
-                     offset + 512 <= fileLength;
-                     offset += 512)
+                for (ulong offset = PageSize;
+                     offset + PageSize <= fileLength;
+                     offset += PageSize)
                 {
                     cancellationToken.ThrowIfCancellationRequested();
 
@@ -5113,12 +5113,12 @@ namespace IxsaTra.Services
                             stream,
                             page);
 
-                    if (read != 512)
+                    if (read != PageSize)
                     {
                         continue;
                     }
 
-                    byte type1 = page[496];
+                    byte type1 = page[PageTrailerOffset];
                     byte type2 = page[497];
 
                     if (type1 != PagePtypeNbt &&
@@ -5233,7 +5233,7 @@ namespace IxsaTra.Services
                     int entryOffset =
                         i * nbtPage.EntrySize;
 
-                    if (entryOffset + nbtPage.EntrySize > 496)
+                    if (entryOffset + nbtPage.EntrySize > PageDataSize)
                     {
                         return false;
                     }
@@ -5258,8 +5258,8 @@ namespace IxsaTra.Services
                         if (childBid == 0 ||
                             childOffset == 0 ||
                             childOffset >= fileLength ||
-                            childOffset + 512 > fileLength ||
-                            childOffset % 512 != 0)
+                            childOffset + PageSize > fileLength ||
+                            childOffset % PageSize != 0)
                         {
                             return false;
                         }
@@ -5797,7 +5797,7 @@ namespace IxsaTra.Services
                 }
 
                 if (pageOffset == 0 ||
-                    pageOffset % 512 != 0)
+                    pageOffset % PageSize != 0)
                 {
                     return false;
                 }
@@ -5813,7 +5813,7 @@ namespace IxsaTra.Services
                         pageOffset);
 
                 if (page == null ||
-                    page.Length < 512)
+                    page.Length < PageSize)
                 {
                     return false;
                 }
@@ -5859,7 +5859,7 @@ namespace IxsaTra.Services
                         int offset =
                             i * cbEntryActual;
 
-                        if (offset + 24 > 496)
+                        if (offset + 24 > PageDataSize)
                         {
                             break;
                         }
@@ -5880,7 +5880,7 @@ namespace IxsaTra.Services
                             continue;
                         }
 
-                        if (childOffset % 512 != 0)
+                        if (childOffset % PageSize != 0)
                         {
                             continue;
                         }
@@ -5937,7 +5937,7 @@ namespace IxsaTra.Services
                     int offset =
                         i * cbEntryActual;
 
-                    if (offset + 32 > 496)
+                    if (offset + 32 > PageDataSize)
                     {
                         break;
                     }
@@ -6166,11 +6166,11 @@ namespace IxsaTra.Services
 
             try
             {
-                byte[] page = new byte[512];
+                byte[] page = new byte[PageSize];
 
-                for (ulong offset = 512;
-                     offset + 512 <= fileLength;
-                     offset += 512)
+                for (ulong offset = PageSize;
+                     offset + PageSize <= fileLength;
+                     offset += PageSize)
                 {
                     cancellationToken.ThrowIfCancellationRequested();
 
@@ -6182,12 +6182,12 @@ namespace IxsaTra.Services
                             stream,
                             page);
 
-                    if (read != 512)
+                    if (read != PageSize)
                     {
                         continue;
                     }
 
-                    if (!IsValidPage(page, 0x80))
+                    if (!IsValidPage(page, PagePtypeBbt))
                     {
                         continue;
                     }
@@ -6282,7 +6282,7 @@ namespace IxsaTra.Services
                     int entryOffset =
                         i * bbtPage.EntrySize;
 
-                    if (entryOffset + 24 > 496)
+                    if (entryOffset + 24 > PageDataSize)
                     {
                         return false;
                     }
@@ -6815,7 +6815,7 @@ namespace IxsaTra.Services
                         continue;
                     }
 
-                    if (!IsValidPage(page, 0x80))
+                    if (!IsValidPage(page, PagePtypeBbt))
                     {
                         continue;
                     }
@@ -6958,7 +6958,7 @@ namespace IxsaTra.Services
                         continue;
                     }
 
-                    if (!IsValidPage(page, 0x80))
+                    if (!IsValidPage(page, PagePtypeBbt))
                     {
                         continue;
                     }
@@ -7356,14 +7356,14 @@ namespace IxsaTra.Services
                     {
                         cancellationToken.ThrowIfCancellationRequested();
 
-                        if (amapOffset + 512 > fileLength)
+                        if (amapOffset + AmapPageSize > fileLength)
                         {
                             break;
                         }
 
                         // Create empty 496-byte bitmap.
                         byte[] bitmap =
-                            new byte[496];
+                            new byte[AmapBitmapSize];
 
                         // Mark the AMap page itself as allocated.
                         bitmap[0] = 0xFF;
@@ -7412,7 +7412,7 @@ namespace IxsaTra.Services
                             amapBitmaps,
                             fileLength,
                             nbtPage.Offset,
-                            512);
+                            PageSize);
                     }
 
                     // Mark all recovered BBT pages.
@@ -7425,7 +7425,7 @@ namespace IxsaTra.Services
                             amapBitmaps,
                             fileLength,
                             bbtPage.Offset,
-                            512);
+                            PageSize);
                     }
 
                     // Mark all recovered physical blocks.
@@ -7504,7 +7504,7 @@ namespace IxsaTra.Services
 
                         // Build 512-byte page.
                         byte[] page =
-                            new byte[512];
+                            new byte[AmapPageSize];
 
                         // First 496 bytes = bitmap.
                         Buffer.BlockCopy(
@@ -7512,14 +7512,14 @@ namespace IxsaTra.Services
                             0,
                             page,
                             0,
-                            496);
+                            AmapBitmapSize);
 
                         // Page type.
-                        page[496] = 0x84; // AMap
-                        // 0x84 matches PagePtypeAmap and is stored twice, like the type bytes on
+                        page[PageTrailerOffset] = PagePtypeAmap;
+                        // The type is stored twice, like the type bytes on
                         // tree pages. The CRC below must be computed after the bitmap is copied
                         // in.
-                        page[497] = 0x84; // AMap
+                        page[497] = PagePtypeAmap;
 
                         WriteUInt16(
                             page,
@@ -7531,7 +7531,7 @@ namespace IxsaTra.Services
                             PstCrc32.Compute(
                                 page,
                                 0,
-                                496);
+                                PageDataSize);
 
                         WriteUInt32(
                             page,
@@ -7571,23 +7571,23 @@ namespace IxsaTra.Services
                     // Update root structure fields.
                     WriteUInt64(
                         header,
-                        184,
+                        OffsetRootFileEof,
                         fileLength);
 
                     WriteUInt64(
                         header,
-                        192,
+                        OffsetRootAMapLast,
                         lastAmapOffset);
 
                     // The sum of CalculateAmapFreeBytes over all pages. It must be computed from
                     // the bitmaps written above so the validator's recount matches.
                     WriteUInt64(
                         header,
-                        200,
+                        OffsetRootCBAMapFree,
                         totalFreeBytes);
 
                     // 2 = valid
-                    header[248] = 2;
+                    header[OffsetRootAMapValid] = 2;
 
                     header[249] = 0;
                     WriteUInt16(
@@ -7608,7 +7608,7 @@ namespace IxsaTra.Services
 
                     // Preserve encryption byte.
                     byte crypt =
-                        header[513];
+                        header[OffsetCryptMethod];
 
                     if (crypt != 0x00 &&
                         crypt != 0x01 &&
@@ -7618,14 +7618,14 @@ namespace IxsaTra.Services
                         crypt = 0x00;
                     }
 
-                    header[512] = 0x80;
-                    header[513] = crypt;
+                    header[OffsetSentinel] = 0x80;
+                    header[OffsetCryptMethod] = crypt;
 
                     header[514] = 0;
                     header[515] = 0;
 
                     // Sentinel.
-                    header[512] = 0x80;
+                    header[OffsetSentinel] = 0x80;
 
                     RecalculateHeaderCrc(header);
 
@@ -7822,7 +7822,7 @@ namespace IxsaTra.Services
             try
             {
                 if (bitmap == null ||
-                    bitmap.Length != 496)
+                    bitmap.Length != AmapBitmapSize)
                 {
                     return 0;
                 }
@@ -7913,20 +7913,20 @@ namespace IxsaTra.Services
                     ulong totalFileEof =
                         ReadUInt64(
                             header,
-                            184);
+                            OffsetRootFileEof);
 
                     ulong amapLast =
                         ReadUInt64(
                             header,
-                            192);
+                            OffsetRootAMapLast);
 
                     ulong cAMapFree =
                         ReadUInt64(
                             header,
-                            200);
+                            OffsetRootCBAMapFree);
 
                     byte amapValid =
-                        header[248];
+                        header[OffsetRootAMapValid];
 
                     if (totalFileEof != fileLength)
                     {
@@ -7954,7 +7954,7 @@ namespace IxsaTra.Services
                     {
                         cancellationToken.ThrowIfCancellationRequested();
 
-                        if (amapOffset + 512 > fileLength)
+                        if (amapOffset + AmapPageSize > fileLength)
                         {
                             break;
                         }
@@ -7969,8 +7969,8 @@ namespace IxsaTra.Services
                             return false;
                         }
 
-                        if (amap[496] != 0x84 ||
-                            amap[497] != 0x84)
+                        if (amap[PageTrailerOffset] != PagePtypeAmap ||
+                            amap[497] != PagePtypeAmap)
                         {
                             return false;
                         }
@@ -7994,7 +7994,7 @@ namespace IxsaTra.Services
                             PstCrc32.Compute(
                                 amap,
                                 0,
-                                496);
+                                PageDataSize);
 
                         if (storedCrc != actualCrc)
                         {
@@ -8002,14 +8002,14 @@ namespace IxsaTra.Services
                         }
 
                         byte[] bitmap =
-                            new byte[496];
+                            new byte[AmapBitmapSize];
 
                         Buffer.BlockCopy(
                             amap,
                             0,
                             bitmap,
                             0,
-                            496);
+                            AmapBitmapSize);
 
                         calculatedFree +=
                             CalculateAmapFreeBytes(
