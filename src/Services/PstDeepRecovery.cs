@@ -2725,14 +2725,14 @@ namespace IxsaTra.Services
                             break;
                         }
 
-                        ulong id1;
+                        ulong bid;
                         ulong ib;
                         ushort cb = 0;
                         ulong nid = 0;
 
                         if (expectedType == PagePtypeBbt)
                         {
-                            id1 =
+                            bid =
                                 ReadUInt64(page, offset);
 
                             ib =
@@ -2741,7 +2741,7 @@ namespace IxsaTra.Services
                             cb =
                                 ReadUInt16(page, offset + 16);
 
-                            if (id1 == 0 ||
+                            if (bid == 0 ||
                                 ib == 0 ||
                                 cb == 0)
                             {
