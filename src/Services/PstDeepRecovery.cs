@@ -7475,7 +7475,7 @@ namespace IxsaTra.Services
                                 amapBitmaps,
                                 fileLength,
                                 entry.Ib,
-                                ((ulong)entry.Cb + 16UL + 63UL) & ~63UL);
+                                (entry.Cb + 16UL + 63UL) & ~63UL);
                         }
                     }
 
