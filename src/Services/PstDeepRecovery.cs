@@ -883,16 +883,16 @@ namespace IxsaTra.Services
 
                 // Candidate lists are built from full page maps, so every candidate has already
                 // passed the CRC check in ScanPages.
-                List<PageCandidate> nbtRoots = GetRootCandidates(stream, bbtPages, PagePtypeBbt, fileLength, cancellationToken);
+                List<PageCandidate> bbtRoots = GetRootCandidates(stream, bbtPages, PagePtypeBbt, fileLength, cancellationToken);
 
-                if (nbtRoots.Count == 0)
+                if (bbtRoots.Count == 0)
                 {
                     return false;
                 }
 
-                List<PageCandidate> bbtRoots = GetRootCandidates(stream, nbtPages, PagePtypeNbt, fileLength, cancellationToken);
+                List<PageCandidate> nbtRoots = GetRootCandidates(stream, nbtPages, PagePtypeNbt, fileLength, cancellationToken);
 
-                if (bbtRoots.Count == 0)
+                if (nbtRoots.Count == 0)
                 {
                     return false;
                 }
@@ -904,54 +904,54 @@ namespace IxsaTra.Services
                     return false;
                 }
 
-                PageCandidate best = null;
+                PageCandidate bestNbt = null;
                 PageCandidate bestBbt = null;
 
                 // A pair is kept if either check passes. Each pair's score adds 100 per tree
                 // level, so deeper roots dominate the entry-count part of Score.
                 int bestScore = int.MinValue;
 
-                foreach (PageCandidate nbt in nbtRoots)
+                foreach (PageCandidate bbt in bbtRoots)
                 {
                     cancellationToken.ThrowIfCancellationRequested();
 
-                    if (!ValidateCandidateTree(stream, nbt, PagePtypeBbt, bbtPages, fileLength, cancellationToken))
+                    if (!ValidateCandidateTree(stream, bbt, PagePtypeBbt, bbtPages, fileLength, cancellationToken))
                     {
                         continue;
                     }
 
-                    foreach (PageCandidate bbt in bbtRoots)
+                    foreach (PageCandidate nbt in nbtRoots)
                     {
                         cancellationToken.ThrowIfCancellationRequested();
 
-                        bool bbtOk = ValidateCandidateTree(stream, bbt, PagePtypeNbt, nbtPages, fileLength, cancellationToken);
+                        bool nbtOk = ValidateCandidateTree(stream, nbt, PagePtypeNbt, nbtPages, fileLength, cancellationToken);
 
-                        bool dataOk = ValidateNbtDataReferences(stream, nbtPages, bbt, bbtBlocks, cancellationToken);
+                        bool dataOk = ValidateNbtDataReferences(stream, nbtPages, nbt, bbtBlocks, cancellationToken);
 
-                        if (!bbtOk && !dataOk)
+                        if (!nbtOk && !dataOk)
                         {
                             continue;
                         }
 
-                        int score = nbt.Score + bbt.Score;
+                        int score = bbt.Score + nbt.Score;
 
-                        score += nbt.Level * 100;
                         score += bbt.Level * 100;
+                        score += nbt.Level * 100;
 
                         // The comparison is strict, so on equal scores the first pair in
                         // dictionary iteration order is kept.
-                        if (best == null ||
+                        if (bestNbt == null ||
                             bestBbt == null ||
                             score > bestScore)
                         {
-                            best = bbt;
-                            bestBbt = nbt;
+                            bestNbt = nbt;
+                            bestBbt = bbt;
                             bestScore = score;
                         }
                     }
                 }
 
-                if (best == null || bestBbt == null)
+                if (bestNbt == null || bestBbt == null)
                 {
                     CLogger.GetObject().WriteLog(
                    "ROOT RECOVERY FAILED | No mutually valid NBT/BBT root pair was found.",
@@ -966,12 +966,12 @@ namespace IxsaTra.Services
                 WriteUInt64(
                     header,
                     OffsetRootNbtBid,
-                    best.Bid);
+                    bestNbt.Bid);
 
                 WriteUInt64(
                     header,
                     OffsetRootNbtIb,
-                    best.Offset);
+                    bestNbt.Offset);
 
                 WriteUInt64(
                     header,
@@ -1014,9 +1014,9 @@ namespace IxsaTra.Services
 
                 CLogger.GetObject().WriteLog(
                    "ROOT RECOVERY SUCCESS | NBT BID=0x" +
-                   best.Bid.ToString("X") +
+                   bestNbt.Bid.ToString("X") +
                    " | NBT IB=0x" +
-                   best.Offset.ToString("X") +
+                   bestNbt.Offset.ToString("X") +
                    " | BBT BID=0x" +
                    bestBbt.Bid.ToString("X") +
                    " | BBT IB=0x" +
