@@ -3464,7 +3464,7 @@ namespace IxsaTra.Services
                         cancellationToken);
                 }
 
-                PageCandidate best = null;
+                PageCandidate bestNbt = null;
                 PageCandidate bestBbt = null;
 
                 int bestScore = int.MinValue;
@@ -3530,18 +3530,18 @@ namespace IxsaTra.Services
                                 bbtRoot.Level * 100;
                         }
 
-                        if (best == null ||
+                        if (bestNbt == null ||
                             bestBbt == null ||
                             score > bestScore)
                         {
-                            best = nbtRoot;
+                            bestNbt = nbtRoot;
                             bestBbt = bbtRoot;
                             bestScore = score;
                         }
                     }
                 }
 
-                if (best == null || bestBbt == null)
+                if (bestNbt == null || bestBbt == null)
                 {
                     CLogger.GetObject().WriteLog(
                         "ADVANCED ROOT RECOVERY FAILED | No mutually valid NBT/BBT pair was found.",
@@ -3556,12 +3556,12 @@ namespace IxsaTra.Services
                 WriteUInt64(
                     header,
                     OffsetRootNbtBid,
-                    best.Bid);
+                    bestNbt.Bid);
 
                 WriteUInt64(
                     header,
                     OffsetRootNbtIb,
-                    best.Offset);
+                    bestNbt.Offset);
 
                 WriteUInt64(
                     header,
@@ -3604,9 +3604,9 @@ namespace IxsaTra.Services
 
                 CLogger.GetObject().WriteLog(
                     "ADVANCED ROOT RECOVERY SUCCESS | NBT BID=" +
-                    best.Bid.ToString("X16") +
+                    bestNbt.Bid.ToString("X16") +
                     " | NBT IB=" +
-                    best.Offset.ToString("X") +
+                    bestNbt.Offset.ToString("X") +
                     " | BBT BID=" +
                     bestBbt.Bid.ToString("X16") +
                     " | BBT IB=" +
